@@ -1,0 +1,224 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Web;
+using System.Web.Mvc;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using brivotix.Models;
+using Mb = DocumentFormat.OpenXml.Wordprocessing.Body;
+using Mcell = DocumentFormat.OpenXml.Wordprocessing.TableCell;
+using Mp = DocumentFormat.OpenXml.Wordprocessing.Paragraph;
+using Mr = DocumentFormat.OpenXml.Wordprocessing.Run;
+using Mrow = DocumentFormat.OpenXml.Wordprocessing.TableRow;
+using Mtable = DocumentFormat.OpenXml.Wordprocessing.Table;
+using Mtx = DocumentFormat.OpenXml.Wordprocessing.Text;
+namespace brivotix.Controllers
+{
+    public partial class ThongTinBaoCaosController : Controller
+    {
+        public ActionResult ChitietphieubauView(ThongTinBaoCao thongTinBaoCao, ThongTinDaiHoi thongTinDaiHoi, int? iddaihoi, int? idkhuvuc)
+        {
+            thongTinDaiHoi = db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value);
+            thongTinBaoCao = db.ThongTinBaoCaos.FirstOrDefault(bc => bc.IDDaiHoi == iddaihoi.Value && bc.KhuVuc == idkhuvuc.Value);
+
+            // Đường dẫn đến tệp tin template.docx
+            string templatePath = Server.MapPath("~/Content/template3.docx");
+
+            // Tạo một bản sao của template.docx thay thế placeholder bằng dữ liệu thực tế
+            string tempFilePath = Path.GetTempFileName() + ".docx"; // Tạo bản sao tạm thời với đuôi .docx
+            System.IO.File.Copy(templatePath, tempFilePath, true);
+
+            using (WordprocessingDocument doc = WordprocessingDocument.Open(tempFilePath, true))
+            {
+                Mb body = doc.MainDocumentPart.Document.Body;
+
+                // Tìm và thay thế placeholder bằng dữ liệu thực tế
+                ReplaceText(body, "$HuyenUy", thongTinBaoCao.TenToChucDang ?? "");
+                ReplaceText(body, "$DaiHoi", thongTinBaoCao.DaiHoiLanThu ?? "");
+                ReplaceText(body, "$truongbankiemphieu", thongTinBaoCao.TruongBanKiemPhieu ?? "");
+                ReplaceText(body, "$thuky", thongTinBaoCao.ThuKy ?? "");
+                ReplaceText(body, "$day", thongTinBaoCao.ThoiGian ?? "");
+                // Tìm kiếm ký tự $table trong Body.Other
+                Mtx tableMarker = body.Descendants<Mtx>().FirstOrDefault(t => t.Text.Contains("$table"));
+
+                if (tableMarker != null)
+                {
+                    // Tạo bảng mới
+                    Mtable table = Chitiet(iddaihoi, idkhuvuc);
+
+                    // Thay thế ký tự $table bằng bảng mới
+                    var parent = tableMarker.Parent;
+                    if (parent != null)
+                    {
+                        parent.InsertBefore(table, tableMarker);
+                        tableMarker.Remove();
+                    }
+                }
+
+                // Lưu các thay đổi vào document.xml
+                doc.MainDocumentPart.Document.Save();
+            }
+            // Khởi tạo ứng dụng Word
+            Microsoft.Office.Interop.Word.Application wordApp = new Microsoft.Office.Interop.Word.Application();
+
+            // Mở tệp Word
+            var wordDocument = wordApp.Documents.Open(tempFilePath);
+
+            // Đường dẫn đến tệp PDF đầu ra
+            string pdfFilePath = Path.Combine(Path.GetTempPath(), string.Format("{0}.pdf", Guid.NewGuid()));
+
+            // Lưu tệp Word dưới dạng PDF
+            wordDocument.SaveAs2(pdfFilePath, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatPDF);
+
+            // Đóng tệp Word
+            ((Microsoft.Office.Interop.Word._Document)wordDocument).Close();
+
+            // Đóng ứng dụng Word
+            ((Microsoft.Office.Interop.Word._Application)wordApp).Quit();
+            return RedirectToAction("ViewCTPB", new { filePath = pdfFilePath });
+        }
+        public ActionResult ViewCTPB(string filePath)
+        {
+            if (!System.IO.File.Exists(filePath))
+            {
+                return HttpNotFound();
+            }
+            ViewBag.Title = "Chi tiết phiếu bầu";
+            byte[] fileBytes = System.IO.File.ReadAllBytes(filePath);
+            return File(fileBytes, "application/pdf");
+        }
+        [HttpPost]
+        public ActionResult Phanloaiphieu(ThongTinBaoCao thongTinBaoCao, ThongTinDaiHoi thongTinDaiHoi, int? iddaihoi, int? idkhuvuc)
+        {
+
+            thongTinDaiHoi = db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value);
+            thongTinBaoCao = db.ThongTinBaoCaos.FirstOrDefault(bc => bc.IDDaiHoi == iddaihoi.Value && bc.KhuVuc == idkhuvuc.Value);
+            // Đường dẫn đến tệp tin template.docx
+            string templatePath = Server.MapPath("~/Content/template4.docx");
+
+            // Tạo một bản sao của template.docx thay thế placeholder bằng dữ liệu thực tế
+            string tempFilePath = Path.GetTempFileName();
+            System.IO.File.Copy(templatePath, tempFilePath, true);
+
+            using (WordprocessingDocument doc = WordprocessingDocument.Open(tempFilePath, true))
+            {
+                Mb body = doc.MainDocumentPart.Document.Body;
+
+                // Tìm và thay thế placeholder bằng dữ liệu thực tế
+                ReplaceText(body, "$HuyenUy", thongTinBaoCao.TenToChucDang ?? "");
+                ReplaceText(body, "$DaiHoi", thongTinBaoCao.DaiHoiLanThu ?? "");
+                ReplaceText(body, "$thuky", thongTinBaoCao.ThuKy ?? "");
+                ReplaceText(body, "$day", thongTinBaoCao.ThoiGian ?? "");
+                ReplaceText(body, "$truongbankiemphieu", thongTinBaoCao.TruongBanKiemPhieu ?? "");
+                Mtx tableMarker = body.Descendants<Mtx>().FirstOrDefault(t => t.Text.Contains("$table"));
+
+                if (tableMarker != null)
+                {
+                    Mtable table = PhanLoai(iddaihoi, idkhuvuc);
+
+                    // Thay thế ký tự $table bằng bảng mới
+                    var parent = tableMarker.Parent;
+                    if (parent != null)
+                    {
+                        parent.InsertBefore(table, tableMarker);
+                        tableMarker.Remove();
+                    }
+                }
+                // Lưu các thay đổi vào document.xml
+                doc.MainDocumentPart.Document.Save();
+
+            }
+            byte[] fileBytes;
+            using (var memoryStream = new MemoryStream())
+            {
+                using (var stream = new FileStream(tempFilePath, FileMode.Open, FileAccess.Read))
+                {
+                    stream.CopyTo(memoryStream);
+                }
+                fileBytes = memoryStream.ToArray();
+            }
+
+            // Xóa tệp Word tạm thời
+            System.IO.File.Delete(tempFilePath);
+            var fileName = "PhanLoaiPhieu.docx";
+
+            return File(fileBytes, "application/vnd.openxmlformats-officedocument.wordprocessingml.document", fileName);
+        }
+        private Mtable PhanLoai(int? iddaihoi, int? idkhuvuc)
+        {
+            int numberOfVoters = 0;
+
+            var thongtindaihoi = db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi && dh.KhuVuc == idkhuvuc);
+            if (thongtindaihoi != null)
+            {
+                numberOfVoters = thongtindaihoi.NumberOfVoters.GetValueOrDefault();
+            }
+            // Tạo bảng mới trong Word
+            Mtable table = new Mtable();
+            TableProperties tableProperties = new TableProperties(
+                new TableWidth() { Width = "5000", Type = TableWidthUnitValues.Pct },
+                new TableBorders(
+                    new TopBorder() { Val = new EnumValue<BorderValues>(BorderValues.Single), Size = 4 },
+                    new BottomBorder() { Val = new EnumValue<BorderValues>(BorderValues.Single), Size = 4 },
+                    new LeftBorder() { Val = new EnumValue<BorderValues>(BorderValues.Single), Size = 4 },
+                    new RightBorder() { Val = new EnumValue<BorderValues>(BorderValues.Single), Size = 4 },
+                    new InsideHorizontalBorder() { Val = new EnumValue<BorderValues>(BorderValues.Single), Size = 4 },
+                    new InsideVerticalBorder() { Val = new EnumValue<BorderValues>(BorderValues.Single), Size = 4 }
+                ));
+
+            table.AppendChild(tableProperties);
+            TableRow header = new Mrow();
+            header.Append(
+                new Mcell(
+                new Mp(new Mr(new Mtx("Loại phiếu thiếu")))
+            ));
+            header.Append(
+                new Mcell(
+                    new Mp(new Mr(new Mtx("Số lượng phiếu"))))
+            );
+            table.Append(header);
+            // Thêm dữ liệu vào bảng
+            for (int i = 1; i <= numberOfVoters; i++)
+            {
+                int count = db.PhieuBaus
+                .Where(pb => pb.IDDaiHoi == iddaihoi && pb.KhuVuc == idkhuvuc)
+                .GroupBy(pb => pb.ID)
+                .Count(g => g.Count(p => p.IsCheck) == i);
+
+                if (count > 0 || i == numberOfVoters)
+                {
+                    TableRow row = new Mrow();
+                    if (i == numberOfVoters)
+                    {
+                        row.Append(
+                        new Mcell(
+                        new Mp(new Mr(new Mtx($"Phiếu đủ"))
+                    )));
+                        row.Append(
+                        new Mcell(
+                        new Mp(new Mr(new Mtx($"{count}"))
+                    )));
+                    }
+                    else
+                    {
+                        row.Append(
+                        new Mcell(
+                        new Mp(new Mr(new Mtx($"Phiếu thiếu {(numberOfVoters - i)}")))));
+                        row.Append(
+                        new Mcell(
+                        new Mp(new Mr(new Mtx($"{count}"))))
+                        );
+                    }
+                    table.Append(row);
+                }
+            }
+
+            return table;
+        }
+
+    }
+
+}

@@ -1,0 +1,129 @@
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using Microsoft.Office.Interop.Excel;
+using PagedList;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Web.Mvc;
+using brivotix.Models;
+using Application = Microsoft.Office.Interop.Word.Application;
+
+namespace brivotix.Controllers
+{
+    public partial class ThongTinBaoCaosController : Controller
+    {
+        [HttpPost]
+        public ActionResult KhaiBaoView(ThongTinBaoCao thongTinBaoCao, ThongTinDaiHoi thongTinDaiHoi, DaiHoi daiHoi, int? iddaihoi, int? idkhuvuc)
+        {
+            thongTinDaiHoi = db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value);
+            thongTinBaoCao = db.ThongTinBaoCaos.FirstOrDefault(bc => bc.IDDaiHoi == iddaihoi.Value && bc.KhuVuc == idkhuvuc.Value);
+            daiHoi = db.DaiHois.FirstOrDefault(dh => dh.ID == iddaihoi.Value && dh.IDKhuVuc == idkhuvuc.Value);
+            int soLuongUyVien = db.UyViens.Where(dh => dh.IDDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value).Count();
+            var path = Server.MapPath("~/Content/khaibao.docx");
+            var tempPath = Path.GetTempFileName() + ".docx";
+            System.IO.File.Copy(path, tempPath, true);
+            using (WordprocessingDocument doc = WordprocessingDocument.Open(tempPath, true))
+            {
+                var body = doc.MainDocumentPart.Document.Body;
+                ReplaceTextInRun(body, "$HuyenUy", thongTinBaoCao.DaiHoiLanThu ?? "");
+                ReplaceTextInRun(body, "$DaiHoi", thongTinBaoCao.TenToChucDang ?? "");
+                ReplaceText(body, "$NhiemKy", thongTinBaoCao.NhiemKy ?? "");
+                ReplaceText(body, "$NgayBauCu", daiHoi.ThoiGian?.ToString("dd/MM/yyyy") ?? "");
+                ReplaceText(body, "$ThoiGianGhiBienBan", thongTinBaoCao.ThoiGianGhiBienBan ?? "");
+                ReplaceText(body, "$SoLuongCanBau", thongTinDaiHoi.NumberOfVoters?.ToString() ?? "0");
+                ReplaceText(body, "$SoLuongUyVien", soLuongUyVien.ToString());
+
+                ReplaceTextInRun(body, "$truongbankiemphieu", thongTinBaoCao.TruongBanKiemPhieu ?? "");
+                var bienThe = body.Descendants<Text>().FirstOrDefault(t => t.Text.Contains("$uyvien"));
+                if (bienThe != null)
+                {
+                    var soLanXungPhong = UyVien(iddaihoi, idkhuvuc);
+                    var parentText = bienThe.Parent;
+                    if (parentText != null)
+                    {
+                        // Thay thế text bằng bảng
+                        parentText.InsertBefore(soLanXungPhong, bienThe);
+
+                        bienThe.Remove();
+                    }
+                }
+
+                ReplaceText(body, "$TongSoDaiBieuDuocTrieuTap", thongTinDaiHoi.TotalDelegates?.ToString() ?? "0");
+                ReplaceText(body, "$TongSoDaiBieuDuDaiHoi", thongTinDaiHoi.DelegatesPresentOfficial?.ToString() ?? "0");
+                ReplaceText(body, "$SoDaiBieuBiBacTuCach", thongTinDaiHoi.DelegatesDisqualified?.ToString() ?? "0");
+                ReplaceText(body, "$SoDaiBieuVangMat", thongTinDaiHoi.DelegatesAbsent?.ToString() ?? "0");
+                ReplaceText(body, "$SoDaiBieuCoMatKhiBauCu", thongTinDaiHoi.DelegatesPresentDuringVoting?.ToString() ?? "0");
+                ReplaceText(body, "$SoPhieuPhatRa", thongTinDaiHoi.SoPhieuPhatRa?.ToString() ?? "");
+                ReplaceText(body, "$SoPhieuThuVao", thongTinDaiHoi.SoPhieuThuVao?.ToString() ?? "");
+                ReplaceText(body, "$SoPhieuHopLe", thongTinDaiHoi.SoPhieuHopLe?.ToString() ?? "");
+                ReplaceText(body, "$SoPhieuKhongHopLe", thongTinDaiHoi.SoPhieuKhongHopLe?.ToString() ?? "");
+
+                var congVien = db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi && dh.KhuVuc == idkhuvuc);
+                int soLuongCanBau = 0;
+                if (congVien != null)
+                {
+                    soLuongCanBau = congVien.NumberOfVoters ?? 0;
+                }
+
+                int soPhieuBauDuSoLuong = 0;
+                if (soLuongCanBau > 0)
+                {
+                    soPhieuBauDuSoLuong = db.PhieuBaus
+                        .Where(pb => pb.IDDaiHoi == iddaihoi && pb.KhuVuc == idkhuvuc)
+                        .GroupBy(pb => pb.ID)
+                        .Count(g => g.Count(p => p.IsCheck) == soLuongCanBau); // IsCheck là kiểu bool
+                }
+
+                ReplaceText(body, "$SoPhieuBauDuSoLuong", soPhieuBauDuSoLuong.ToString());
+
+                var allGroups = db.PhieuBaus
+                    .Where(pb => pb.IDDaiHoi == iddaihoi && pb.KhuVuc == idkhuvuc)
+                    .GroupBy(pb => pb.ID)
+                    .Count();
+
+                int soPhieuBauThieuSoLuong = allGroups - soPhieuBauDuSoLuong;
+                ReplaceText(body, "$SoPhieuBauThieuSoLuong", soPhieuBauThieuSoLuong.ToString());
+
+                var bienThe1 = body.Descendants<Text>().FirstOrDefault(t => t.Text.Contains("$PhieuBauThieu"));
+                if (bienThe1 != null)
+                {
+                    var soLanXungPhong = PhanLoai(iddaihoi, idkhuvuc);
+                    var parentText = bienThe1.Parent;
+                    if (parentText != null)
+                    {
+                        // Thay thế text bằng bảng
+                        parentText.InsertBefore(soLanXungPhong, bienThe1);
+
+                        bienThe1.Remove();
+                    }
+                }
+
+                doc.MainDocumentPart.Document.Save();
+            }
+
+            Application wordApplication = new Application();
+            Microsoft.Office.Interop.Word.Documents documents = wordApplication.Documents;
+            Microsoft.Office.Interop.Word.Document document = documents.Open(tempPath);
+            string pdfPath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.pdf");
+            document.SaveAs2(pdfPath, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatPDF);
+            document.Close();
+            wordApplication.Quit();
+            return RedirectToAction("ViewKhaiBao", new { filePath = pdfPath });
+        }
+
+        public ActionResult ViewKhaiBao(string filePath)
+        {
+            if (!System.IO.File.Exists(filePath))
+            {
+                return HttpNotFound();
+            }
+
+            ViewBag.Title = "Khai báo thông tin cuộc bầu cử";
+            byte[] pdfBytes = System.IO.File.ReadAllBytes(filePath);
+            return File(pdfBytes, "application/pdf");
+        }
+    }
+}
