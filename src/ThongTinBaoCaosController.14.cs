@@ -12,7 +12,6 @@ using Application = Microsoft.Office.Interop.Word.Application;
 using System.Web.Mvc;
 using System.Data.Entity.Infrastructure;
 using JustificationValues = DocumentFormat.OpenXml.Wordprocessing.JustificationValues;
-using static brivotix.Controllers.BaoCaoDaiHoiController;
 using Text = DocumentFormat.OpenXml.Wordprocessing.Text;
 
 namespace brivotix.Controllers

@@ -18,7 +18,7 @@ namespace brivotix.Controllers
     public partial class ThongTinBaoCaosController : Controller
     {
         private brivotixEntities db = new brivotixEntities();
-        private DW.Table DanhSachToanBoUCV(int? iddaihoi, int? idkhuvuc)
+        private DW.Table DanhSachUCVTrungCu(int? iddaihoi, int? idkhuvuc)
         {
             int totalDelegates = 0,
                 delegatesPresent = 0,

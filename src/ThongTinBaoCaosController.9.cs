@@ -1,6 +1,5 @@
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using Microsoft.Office.Interop.Excel;
 using PagedList;
 using System;
 using System.Collections.Generic;

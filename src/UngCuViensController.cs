@@ -220,7 +220,6 @@ namespace brivotix.Controllers
                 {
                     using (var package = new ExcelPackage(file.InputStream))
                     {
-                        ExcelPackage.LicenseContext = LicenseContext.Commercial;
                         var worksheet = package.Workbook.Worksheets.First();
                         if (worksheet.Dimension == null || worksheet.Dimension.End.Row <= 1)
                         {

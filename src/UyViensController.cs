@@ -247,7 +247,6 @@ namespace brivotix.Controllers
                 {
                     using (var package = new ExcelPackage(file.InputStream))
                     {
-                        ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.Commercial;
                         var worksheet = package.Workbook.Worksheets.First();
 
                         if (worksheet.Dimension == null || worksheet.Dimension.End.Row <= 1)
