@@ -35,13 +35,13 @@ namespace brivotix.Controllers
 
 
         // GET: UngCuViens/Details/5
-        public ActionResult Details(int? id)
+        public ActionResult Details(int? id, int? iddaihoi, int? idkhuvuc)
         {
             if (id == null)
             {
                 return new HttpStatusCodeResult(HttpStatusCode.BadRequest);
             }
-            UngCuVien ungCuVien = db.UngCuViens.Find(id);
+            UngCuVien ungCuVien = db.UngCuViens.FirstOrDefault(u => u.ID == id && u.IDDaiHoi == iddaihoi && u.KhuVuc == idkhuvuc);
             if (ungCuVien == null)
             {
                 return HttpNotFound();
