@@ -73,7 +73,7 @@ public ActionResult KhaiBao(ThongTinBaoCao thongTinBaoCao, ThongTinDaiHoi thongT
             {
                 // The table goes in first, and only then is the placeholder removed, so the
                 // insertion point still exists when it is needed.
-                uyvienElement.Parent.InsertBefore(table, uyvienElement);
+                uyvienElement.Parent.Parent.InsertBeforeSelf(table);
                 uyvienElement.Remove();
             }
         }
@@ -141,7 +141,7 @@ public ActionResult KhaiBao(ThongTinBaoCao thongTinBaoCao, ThongTinDaiHoi thongT
             Table table = PhanLoai(iddaihoi, idkhuvuc);
             if (phieuBauThieuElement.Parent != null)
             {
-                phieuBauThieuElement.Parent.InsertBefore(table, phieuBauThieuElement);
+                phieuBauThieuElement.Parent.Parent.InsertBeforeSelf(table);
                 phieuBauThieuElement.Remove();
             }
         }

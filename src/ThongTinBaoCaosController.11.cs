@@ -60,15 +60,15 @@ namespace brivotix.Controllers
                 // Thay cụm $uyvien bằng bảng Ủy viên
                 var uyVienPlaceholder = body.Descendants<Text>()
                                            .FirstOrDefault(t => t.Text.Contains("$uyvien"));
-                // Only the first Text containing the marker is replaced. The table takes its place
-                // inside the same parent, and any other text in that node is dropped with it.
+                // Only the first Text containing the marker is replaced. The table goes in before
+                // the marker's paragraph, and any other text in that node is dropped with it.
                 if (uyVienPlaceholder != null)
                 {
                     Table tbl = UyVien(iddaihoi, idkhuvuc);
                     OpenXmlElement parent = uyVienPlaceholder.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(tbl, uyVienPlaceholder);
+                        parent.Parent.InsertBeforeSelf(tbl);
                         uyVienPlaceholder.Remove();
                     }
                 }
@@ -143,7 +143,7 @@ namespace brivotix.Controllers
                     OpenXmlElement parent = phieuBauThieuPlaceholder.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(tbl, phieuBauThieuPlaceholder);
+                        parent.Parent.InsertBeforeSelf(tbl);
                         phieuBauThieuPlaceholder.Remove();
                     }
                 }

@@ -55,8 +55,8 @@ namespace brivotix.Controllers
                 ReplaceText(body, "$SoLuongUyVien", uyvien.ToString());
 
                 ReplaceTextInRun(body, "$truongbankiemphieu", thongTinBaoCao.TruongBanKiemPhieu ?? "");
-                // Only the first Text holding $uyvien is replaced. The built element goes into
-                // that Text's parent just before it, then the placeholder is removed, so a second
+                // Only the first Text holding $uyvien is replaced. The built element goes in
+                // before that Text's paragraph, then the placeholder is removed, so a second
                 // occurrence stays as literal text.
                 Text itemToReplace = body.Descendants<Text>().FirstOrDefault(t => t.Text.Contains("$uyvien"));
 
@@ -73,7 +73,7 @@ namespace brivotix.Controllers
                     // insert from failing.
                     if (parent != null)
                     {
-                        parent.InsertBefore(newElement, itemToReplace);
+                        parent.Parent.InsertBeforeSelf(newElement);
                         itemToReplace.Remove();
                     }
                 }
@@ -153,7 +153,7 @@ namespace brivotix.Controllers
                     var parent = textElement.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(newElement, textElement);
+                        parent.Parent.InsertBeforeSelf(newElement);
                         textElement.Remove();
                     }
                 }

@@ -65,7 +65,7 @@ namespace brivotix.Controllers
                     var parent = textElementBoSungThamVan.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(tableChoThamVan, textElementBoSungThamVan);
+                        parent.Parent.InsertBeforeSelf(tableChoThamVan);
                         // Xóa thẻ $UngCuVien sau khi thay thế
                         textElementBoSungThamVan.Remove();
                     }
@@ -84,7 +84,7 @@ namespace brivotix.Controllers
                     var parent = textElementBoSungThamVan1.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(tableChoThamVan, textElementBoSungThamVan1);
+                        parent.Parent.InsertBeforeSelf(tableChoThamVan);
                         // Xóa thẻ $uyvien sau khi thay thế
                         textElementBoSungThamVan1.Remove();
                     }
@@ -145,7 +145,7 @@ namespace brivotix.Controllers
                     var parent = textElementPhieuBauThieu.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(tablePhieuBauThieu, textElementPhieuBauThieu);
+                        parent.Parent.InsertBeforeSelf(tablePhieuBauThieu);
                         // Xóa thẻ $PhieuBauThieu sau khi thay thế
                         textElementPhieuBauThieu.Remove();
                     }
@@ -162,7 +162,7 @@ namespace brivotix.Controllers
                     var parent = danhsachucvtrungCUPhieuBauThieu.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(tablePhieuBauThieuTrungCu, danhsachucvtrungCUPhieuBauThieu);
+                        parent.Parent.InsertBeforeSelf(tablePhieuBauThieuTrungCu);
                         // Xóa thẻ $danhsachtrungcu sau khi thay thế
                         danhsachucvtrungCUPhieuBauThieu.Remove();
                     }
@@ -178,7 +178,7 @@ namespace brivotix.Controllers
                     var parent = textKiemPhieu.Parent;
                     if (textKiemPhieu != null)
                     {
-                        parent.InsertBefore(tableKiemPhieu, textKiemPhieu);
+                        parent.Parent.InsertBeforeSelf(tableKiemPhieu);
                         textKiemPhieu.Remove();
                     }
                 }

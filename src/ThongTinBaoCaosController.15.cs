@@ -60,8 +60,8 @@ namespace brivotix.Controllers
                 ReplaceTextInRun(body, "$CanBau", SoLuongUngCuVien.ToString());
                 ReplaceTextInRun(body, "$SLUY", SoLuongUyVien.ToString());
                 ReplaceTextInRun(body, "$truongbankiemphieu", thongTinBaoCao.TruongBanKiemPhieu ?? "");
-                // Only the first Text containing the marker is replaced, and the table goes inside
-                // that Text's parent, normally a Run, so the marker should sit alone in its own
+                // Only the first Text containing the marker is replaced, and the table goes in
+                // before the paragraph that holds it, so the marker should sit alone in its own
                 // paragraph of the template.
                 var ungCuVienText = body.Descendants<Text>()
                                    .FirstOrDefault(t => t.Text.Contains("$UngCuVien"));
@@ -71,7 +71,7 @@ namespace brivotix.Controllers
                     var parent = ungCuVienText.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(ungCuVienTable, ungCuVienText);
+                        parent.Parent.InsertBeforeSelf(ungCuVienTable);
                         ungCuVienText.Remove();
                     }
                 }
@@ -85,7 +85,7 @@ namespace brivotix.Controllers
                     var parent = uyVienText.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(uyVienTable, uyVienText);
+                        parent.Parent.InsertBeforeSelf(uyVienTable);
                         uyVienText.Remove();
                     }
                 }
@@ -140,7 +140,7 @@ namespace brivotix.Controllers
                     var parent = phieubauthieuText.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(phanLoaiTable, phieubauthieuText);
+                        parent.Parent.InsertBeforeSelf(phanLoaiTable);
                         phieubauthieuText.Remove();
                     }
                 }
@@ -153,7 +153,7 @@ namespace brivotix.Controllers
                     var parent = danhsachtrungcuText.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(danhsachungcuvientrungcu, danhsachtrungcuText);
+                        parent.Parent.InsertBeforeSelf(danhsachungcuvientrungcu);
                         danhsachtrungcuText.Remove();
                     }
                 }
@@ -168,7 +168,7 @@ namespace brivotix.Controllers
                     var parent = kiemphieuText.Parent;
                     if (kiemphieuText != null)
                     {
-                        parent.InsertBefore(kiemphieubaucu, kiemphieuText);
+                        parent.Parent.InsertBeforeSelf(kiemphieubaucu);
                         kiemphieuText.Remove();
                     }
                 }

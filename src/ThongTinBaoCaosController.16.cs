@@ -49,7 +49,7 @@ namespace brivotix.Controllers
                     var parent = getTextUngCuVienDongBoSTT.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(newTable, getTextUngCuVienDongBoSTT);
+                        parent.Parent.InsertBeforeSelf(newTable);
                         getTextUngCuVienDongBoSTT.Remove();
                     }
                 }
@@ -60,7 +60,7 @@ namespace brivotix.Controllers
                     var parent = getTextUyVienDongBoSTT.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(newTable, getTextUyVienDongBoSTT);
+                        parent.Parent.InsertBeforeSelf(newTable);
                         getTextUyVienDongBoSTT.Remove();
                     }
                 }
@@ -102,7 +102,7 @@ namespace brivotix.Controllers
                     var parent = getTextPhieuBauThieuSoLuong.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(newTable, getTextPhieuBauThieuSoLuong);
+                        parent.Parent.InsertBeforeSelf(newTable);
                         getTextPhieuBauThieuSoLuong.Remove();
                     }
                 }
@@ -113,7 +113,7 @@ namespace brivotix.Controllers
                     var parent = gettextdanhsachTrungCu.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(newTable, gettextdanhsachTrungCu);
+                        parent.Parent.InsertBeforeSelf(newTable);
                         gettextdanhsachTrungCu.Remove();
                     }
                 }
@@ -124,7 +124,7 @@ namespace brivotix.Controllers
                     var parent = gettextKiemphieu.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(newTable, gettextKiemphieu);
+                        parent.Parent.InsertBeforeSelf(newTable);
                         gettextKiemphieu.Remove();
                     }
                 }

@@ -56,9 +56,9 @@ namespace brivotix.Controllers
                     var parent = textUCV.Parent;
                     if (parent != null)
                     {
-                        // The table is inserted inside the marker's parent element, usually a Run,
-                        // rather than at paragraph level.
-                        parent.InsertBefore(table, textUCV);
+                        // The table is inserted before the paragraph that holds the marker, as a
+                        // block of its own, not inside the marker's run.
+                        parent.Parent.InsertBeforeSelf(table);
                         textUCV.Remove();
                     }
                 }
@@ -69,7 +69,7 @@ namespace brivotix.Controllers
                     var parent = textUV.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(table1, textUV);
+                        parent.Parent.InsertBeforeSelf(table1);
                         textUV.Remove();
                     }
                 }
@@ -134,7 +134,7 @@ namespace brivotix.Controllers
                     var parent = textpb.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(table2, textpb);
+                        parent.Parent.InsertBeforeSelf(table2);
                         textpb.Remove();
                     }
                 }
@@ -145,7 +145,7 @@ namespace brivotix.Controllers
                     var parent = textdstrungcu.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(table3, textdstrungcu);
+                        parent.Parent.InsertBeforeSelf(table3);
                         textdstrungcu.Remove();
                     }
                 }
@@ -156,7 +156,7 @@ namespace brivotix.Controllers
                     var parent = textKP.Parent;
                     if(textKP != null)
                     {
-                        parent.InsertBefore(table4, textKP);
+                        parent.Parent.InsertBeforeSelf(table4);
                         textKP.Remove();
                     }
                 }

@@ -69,7 +69,7 @@ namespace brivotix.Controllers
                     var parent = tableMarker.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(table, tableMarker);
+                        parent.Parent.InsertBeforeSelf(table);
                         // The whole Text element is removed, so any other words in the same
                         // element as "$table" disappear with it.
                         tableMarker.Remove(); // Loại bỏ $table
@@ -185,7 +185,7 @@ namespace brivotix.Controllers
                     var parent = tableMarker.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(table, tableMarker);
+                        parent.Parent.InsertBeforeSelf(table);
                         tableMarker.Remove(); // Loại bỏ $table
                     }
                 }

@@ -151,9 +151,10 @@ namespace brivotix.Controllers
                 }
 
                 // The placeholder is removed from the existing text, and the replacement goes into
-                // a new run placed after it. This lets bold apply only to the replacement.
+                // a new run placed after the placeholder's run. This lets bold apply only to the
+                // replacement.
                 text.Text = text.Text.Replace(placeholder, "");
-                text.Parent.InsertAfter(newRun, text);
+                text.Parent.InsertAfterSelf(newRun);
             }
         }
         private void ReplaceTextInRun(Body body, string searchText, string replaceText)

@@ -67,13 +67,13 @@ namespace brivotix.Controllers
                     {
                         table = DanhSachUCVTrungCu(iddaihoi, idkhuvuc);
                     }
-                    // The table is inserted as a sibling of the Text element, inside its run, not
-                    // as a separate paragraph.
+                    // The table is inserted before the paragraph that holds the Text element, as a
+                    // block of its own.
                     var parent = textElement.Parent;
                     if (parent != null)
                     {
                         // Chèn bảng trước phần tử chứa dấu hiệu "$table"
-                        parent.InsertBefore(table, textElement);
+                        parent.Parent.InsertBeforeSelf(table);
 
                         // Xóa phần tử chứa dấu hiệu "$table"
                         textElement.Remove();

@@ -65,10 +65,10 @@ namespace brivotix.Controllers
                     var parent = tableTextElement.Parent;
                     if (parent != null)
                     {
-                        // The table is inserted where the "$table" text sits, then that text is
-                        // removed, so the table takes the placeholder's position inside its
-                        // parent.
-                        parent.InsertBefore(table, tableTextElement);
+                        // The table is inserted before the paragraph that holds the "$table" text,
+                        // then that text is removed, so the table takes the placeholder's position
+                        // in the body.
+                        parent.Parent.InsertBeforeSelf(table);
                         tableTextElement.Remove();
                     }
                 }
@@ -154,7 +154,7 @@ namespace brivotix.Controllers
                     var parent = tableTextElement.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(table, tableTextElement);
+                        parent.Parent.InsertBeforeSelf(table);
                         tableTextElement.Remove();
                     }
                 }

@@ -53,7 +53,7 @@ namespace brivotix.Controllers
                     var parent = tableMarker.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(table, tableMarker);
+                        parent.Parent.InsertBeforeSelf(table);
                         tableMarker.Remove();
                     }
                 }
@@ -123,7 +123,7 @@ namespace brivotix.Controllers
                     var parent = tableMarker.Parent;
                     if (parent != null)
                     {
-                        parent.InsertBefore(table, tableMarker);
+                        parent.Parent.InsertBeforeSelf(table);
                         tableMarker.Remove();
                     }
                 }

@@ -38,7 +38,7 @@ namespace brivotix.Controllers
                 if (element != null)
                 {
                     var table = PhanLoai(iddaihoi, idkhuvuc);
-                    element.Parent?.InsertBefore(table, element);
+                    element.Parent?.Parent.InsertBeforeSelf(table);
                     element.Remove();
                 }
 

@@ -44,7 +44,7 @@ namespace brivotix.Controllers
                     if (parentText != null)
                     {
                         // Thay thế text bằng bảng
-                        parentText.InsertBefore(soLanXungPhong, bienThe);
+                        parentText.Parent.InsertBeforeSelf(soLanXungPhong);
 
                         bienThe.Remove();
                     }
@@ -94,7 +94,7 @@ namespace brivotix.Controllers
                     if (parentText != null)
                     {
                         // Thay thế text bằng bảng
-                        parentText.InsertBefore(soLanXungPhong, bienThe1);
+                        parentText.Parent.InsertBeforeSelf(soLanXungPhong);
 
                         bienThe1.Remove();
                     }
