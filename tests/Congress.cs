@@ -38,6 +38,13 @@ namespace brivotix.Tests
             site.Post("/UyViens/Save", ("IDDaiHoi", "1"), ("IDKhuVuc", "1"), ("data", JsonSerializer.Serialize(rows)));
         }
 
+        public static Page Ballots(Site site, int copies, params int[] ticked)
+        {
+            var fields = new[] { ("iddaihoi", "1"), ("idkhuvuc", "1"), ("numberOfCopies", copies.ToString()) }
+                .Concat(ticked.Select(id => ("selectedCandidates", id.ToString()))).ToArray();
+            return site.Post("/PhieuBaus/ThemPhieuBau", fields);
+        }
+
         // Both sets of facts through the combined page.
         public static Page Facts(Site site, int numberOfVoters, string congressType = "Đại hội đại biểu")
         {

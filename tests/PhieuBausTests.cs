@@ -17,9 +17,7 @@ namespace brivotix.Tests
 
         Page Enter(int copies, params int[] ticked)
         {
-            var fields = new[] { ("iddaihoi", "1"), ("idkhuvuc", "1"), ("numberOfCopies", copies.ToString()) }
-                .Concat(ticked.Select(id => ("selectedCandidates", id.ToString()))).ToArray();
-            return site.Post("/PhieuBaus/ThemPhieuBau", fields);
+            return Congress.Ballots(site, copies, ticked);
         }
 
         static string Ballots()
