@@ -207,6 +207,13 @@ namespace brivotix.Controllers
             // Chuyển danh sách thành SelectList
             ViewBag.KhuVucList = new SelectList(khuVucListAgain, "Value", "Text");
 
+            var roleListAgain = new List<SelectListItem>
+            {
+                new SelectListItem { Value = "Admin", Text = "Admin" },
+                new SelectListItem { Value = "User", Text = "User" }
+            };
+            ViewBag.RoleList = new SelectList(roleListAgain, "Value", "Text");
+
             return View(account);
         }
 

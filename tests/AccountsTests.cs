@@ -59,6 +59,16 @@ namespace brivotix.Tests
         }
 
         [Fact]
+        public void CreateWithoutIdShowsTheFormAgain()
+        {
+            var page = Site.LoggedIn().Submit("/Accounts/Create", ("ID", ""), ("UserID", "nguyenvana"), ("Role", "User"), ("KhuVuc", "1"));
+            Assert.Equal(HttpStatusCode.OK, page.Status);
+            Assert.Contains("name=\"UserID\"", page.Html);
+            Assert.Contains("name=\"Role\"", page.Html);
+            Assert.Equal("1", Site.Sql("SELECT COUNT(*) FROM Account;"));
+        }
+
+        [Fact]
         public void ListPagesByTenAndSearchNarrowsIt()
         {
             var site = Site.LoggedIn();
