@@ -53,6 +53,7 @@ namespace brivotix.Controllers
 
 
         // GET: Accounts/Details/5
+        [Authorize]
         public ActionResult Details(int? id)
         {
             if (id == null)
@@ -60,7 +61,7 @@ namespace brivotix.Controllers
                 return new HttpStatusCodeResult(HttpStatusCode.BadRequest);
             }
             Account account = db.Accounts.Find(id);
-            if (account == null)
+            if (account == null || NgoaiKhuVuc(account.KhuVuc))
             {
                 return HttpNotFound();
             }
@@ -175,6 +176,10 @@ namespace brivotix.Controllers
                 {
                     account.KhuVuc = int.Parse(KhuVuc);
                 }
+                if (NgoaiKhuVuc(account.KhuVuc))
+                {
+                    return new HttpStatusCodeResult(HttpStatusCode.Forbidden);
+                }
                 db.Accounts.Add(account);
                 db.SaveChanges();
                 return RedirectToAction("Index");
@@ -227,7 +232,7 @@ namespace brivotix.Controllers
         {
             // Tìm tài khoản cần chỉnh sửa
             var account = db.Accounts.FirstOrDefault(x => x.ID == id && x.KhuVuc == idkhuvuc);
-            if (account == null)
+            if (account == null || NgoaiKhuVuc(account.KhuVuc))
             {
                 return HttpNotFound();
             }
@@ -283,11 +288,11 @@ namespace brivotix.Controllers
         {
             if (ModelState.IsValid)
             {
-                // Tìm tài khoản theo ID và KhuVuc hiện tại
+                // Tìm tài khoản theo ID (khóa của tài khoản; KhuVuc gửi lên có thể là khu vực mới)
                 var existingAccount = db.Accounts
-                    .FirstOrDefault(a => a.ID == account.ID && a.KhuVuc == account.KhuVuc);
+                    .FirstOrDefault(a => a.ID == account.ID);
 
-                if (existingAccount == null)
+                if (existingAccount == null || NgoaiKhuVuc(existingAccount.KhuVuc) || NgoaiKhuVuc(account.KhuVuc))
                 {
                     return HttpNotFound(); // Đảm bảo tài khoản tồn tại trước khi cập nhật
                 }
@@ -302,9 +307,9 @@ namespace brivotix.Controllers
 
                 try
                 {
-                    // Tìm tài khoản theo ID và KhuVuc trước khi cập nhật
+                    // Tìm tài khoản theo ID trước khi cập nhật
                     var existingAccount1 = db.Accounts
-                        .FirstOrDefault(x => x.ID == account.ID && x.KhuVuc == account.KhuVuc);
+                        .FirstOrDefault(x => x.ID == account.ID);
 
                     if (existingAccount1 != null)
                     {
@@ -329,10 +334,9 @@ namespace brivotix.Controllers
                 {
                     ModelState.AddModelError("", "Đã có lỗi xảy ra: " + ex.Message);
                 }
-                return RedirectToAction("Index");
             }
 
-            // Reload danh sách khu vực khi ModelState không hợp lệ
+            // Reload danh sách khu vực khi ModelState không hợp lệ hoặc lưu bị lỗi
             var khuVucs = db.KhuVucs.ToList();
             int khuVucSession = Session["KhuVuc"] != null ? Convert.ToInt32(Session["KhuVuc"]) : 0;
             if (khuVucSession != 0)
@@ -377,7 +381,7 @@ namespace brivotix.Controllers
                 return new HttpStatusCodeResult(HttpStatusCode.BadRequest);
             }
             var account =  db.Accounts.FirstOrDefault(x => x.ID == id && x.KhuVuc == khuvuc);
-            if (account == null)
+            if (account == null || NgoaiKhuVuc(account.KhuVuc))
             {
                 return HttpNotFound();
             }
@@ -392,7 +396,7 @@ namespace brivotix.Controllers
         public ActionResult DeleteConfirmed(int id, int khuvuc)
         {
             var account = db.Accounts.FirstOrDefault(x => x.ID == id&&x.KhuVuc==khuvuc);
-            if (account == null)
+            if (account == null || NgoaiKhuVuc(account.KhuVuc))
             {
                 return HttpNotFound();
             }
@@ -457,6 +461,13 @@ namespace brivotix.Controllers
             FormsAuthentication.SignOut();
             Session.Clear(); // Xóa tất cả dữ liệu trong session
             return RedirectToAction("Login", "Accounts"); // Điều hướng về trang đăng nhập
+        }
+
+        // Người dùng khu vực (session khác 0) chỉ được xem và sửa tài khoản trong khu vực của mình
+        private bool NgoaiKhuVuc(int khuVuc)
+        {
+            int khuVucSession = Session["KhuVuc"] != null ? Convert.ToInt32(Session["KhuVuc"]) : 0;
+            return khuVucSession != 0 && khuVuc != khuVucSession;
         }
 
         protected override void Dispose(bool disposing)

@@ -41,6 +41,7 @@ namespace brivotix.Tests
             var page = new Site().Get("/UngCuViens?iddaihoi=1&idkhuvuc=1");
             Assert.Equal(HttpStatusCode.OK, page.Status);
             Assert.StartsWith("/Accounts/Login?ReturnUrl=", page.Url);
+            Assert.StartsWith("/Accounts/Login?ReturnUrl=", new Site().Get("/Accounts/Details/1").Url);
         }
 
         [Fact]
@@ -98,6 +99,23 @@ namespace brivotix.Tests
                 ("UserName", "Nguyễn Văn Á"), ("PassWord", "moi"), ("Email", "a@example.com"), ("Role", "Admin"), ("KhuVuc", "1"));
             Assert.Contains("Nguyễn Văn Á", list.Html);
             Assert.Equal("Nguyễn Văn Á|moi|Admin", Site.Sql("SELECT UserName || '|' || PassWord || '|' || Role FROM Account WHERE ID = 2;"));
+
+            var moved = site.SubmitTo("/Accounts/Edit?id=2&idkhuvuc=1", "/Accounts/Edit", ("ID", "2"), ("UserID", "nguyenvana"),
+                ("UserName", "Nguyễn Văn Á"), ("PassWord", "moi"), ("Email", "a@example.com"), ("Role", "Admin"), ("KhuVuc", "2"));
+            Assert.Equal("/Accounts", moved.Url);
+            Assert.Equal("2", Site.Sql("SELECT KhuVuc FROM Account WHERE ID = 2;"));
+        }
+
+        [Fact]
+        public void EditThatCannotBeSavedShowsTheError()
+        {
+            var site = Site.LoggedIn();
+            CreateAccount(site, 2, "nguyenvana", 1);
+            Site.Sql("CREATE TRIGGER khoa BEFORE UPDATE ON Account BEGIN SELECT RAISE(ABORT, 'khoa'); END;");
+            var page = site.SubmitTo("/Accounts/Edit?id=2&idkhuvuc=1", "/Accounts/Edit", ("ID", "2"), ("UserID", "nguyenvana"),
+                ("UserName", "Nguyễn Văn Á"), ("PassWord", "moi"), ("Email", "a@example.com"), ("Role", "User"), ("KhuVuc", "1"));
+            Assert.Contains("Đã có lỗi xảy ra", page.Html);
+            Assert.Contains("name=\"UserName\"", page.Html);
         }
 
         [Fact]
@@ -143,6 +161,24 @@ namespace brivotix.Tests
             var accounts = user.Get("/Accounts");
             Assert.Contains("anbinh@example.com", accounts.Html);
             Assert.DoesNotContain("admin@example.com", accounts.Html);
+        }
+
+        [Fact]
+        public void AreaAccountCannotReachOtherAreas()
+        {
+            var admin = Site.LoggedIn();
+            CreateAccount(admin, 2, "anbinh", 1);
+            CreateAccount(admin, 3, "tanphu", 2);
+            var user = Site.LoggedIn("anbinh", "mk2");
+
+            Assert.Equal(HttpStatusCode.Forbidden, CreateAccount(user, 4, "quanli", 0).Status);
+            Assert.Equal(HttpStatusCode.NotFound, user.Get("/Accounts/Details/3").Status);
+            Assert.Equal(HttpStatusCode.NotFound, user.SubmitTo("/Accounts/Create", "/Accounts/Delete", ("id", "3"), ("khuvuc", "2")).Status);
+            Assert.Equal(HttpStatusCode.NotFound, user.SubmitTo("/Accounts/Create", "/Accounts/Edit", ("ID", "3"), ("UserID", "tanphu"),
+                ("UserName", "x"), ("PassWord", "x"), ("Email", "x"), ("Role", "Admin"), ("KhuVuc", "1")).Status);
+            Assert.Equal("2|1|3|2", Site.Sql("SELECT group_concat(ID || '|' || KhuVuc, '|') FROM Account WHERE ID > 1;"));
+
+            Assert.Equal("/Accounts", CreateAccount(user, 4, "anbinh2", 1).Url);
         }
     }
 }
