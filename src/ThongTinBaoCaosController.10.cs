@@ -21,10 +21,18 @@ namespace brivotix.Controllers
 
 public ActionResult KhaiBao(ThongTinBaoCao thongTinBaoCao, ThongTinDaiHoi thongTinDaiHoi, DaiHoi daiHoi, int? iddaihoi, int? idkhuvuc)
 {
+    if (iddaihoi == null || idkhuvuc == null)
+    {
+        return HttpNotFound();
+    }
     // Tìm kiếm thông tin trong cơ sở dữ liệu
     thongTinDaiHoi = db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value);
     thongTinBaoCao = db.ThongTinBaoCaos.FirstOrDefault(bc => bc.IDDaiHoi == iddaihoi.Value && bc.KhuVuc == idkhuvuc.Value);
     daiHoi = db.DaiHois.FirstOrDefault(dh => dh.ID == iddaihoi.Value && dh.IDKhuVuc == idkhuvuc.Value);
+    if (thongTinDaiHoi == null || thongTinBaoCao == null || daiHoi == null)
+    {
+        return HttpNotFound();
+    }
 
     // The member count uses the same congress and region filter as the lookups above.
     int soUyVien = db.UyViens.Where(dh => dh.IDDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value).Count();
@@ -33,9 +41,9 @@ public ActionResult KhaiBao(ThongTinBaoCao thongTinBaoCao, ThongTinDaiHoi thongT
     string filePath = Server.MapPath("~/Content/khaibao.docx");
 
     // Tạo file Word tạm thời
-    string tempFilePath = Path.GetTempFileName() + ".docx";
-    // Edits go to a copy, so the template on disk is never changed. Overwrite is set because the
-    // temp name is reused with the extension appended.
+    string tempFilePath = Path.GetTempFileName();
+    // Edits go to a copy, so the template on disk is never changed. Overwrite is set because
+    // GetTempFileName has already created the file, empty.
     System.IO.File.Copy(filePath, tempFilePath, true);
 
     byte[] fileContents;

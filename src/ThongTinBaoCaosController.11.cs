@@ -15,16 +15,24 @@ namespace brivotix.Controllers
     {
         /// <summary>
         /// The model-bound arguments are overwritten from the database below. A missing iddaihoi or
-        /// idkhuvuc makes .Value throw.
+        /// idkhuvuc, or a missing row, gives 404.
         /// </summary>
         public ActionResult KhaiBaoDangVienView(ThongTinBaoCao thongTinBaoCao, ThongTinDaiHoi thongTinDaiHoi, DaiHoi daiHoi, int? iddaihoi, int? idkhuvuc)
         {
+            if (iddaihoi == null || idkhuvuc == null)
+            {
+                return HttpNotFound();
+            }
             // Lấy trực tiếp từ database vào các biến đã có
             thongTinDaiHoi = db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value);
             // FirstOrDefault returns null when no row matches, and the property reads below would
             // then throw.
             thongTinBaoCao = db.ThongTinBaoCaos.FirstOrDefault(bc => bc.IDDaiHoi == iddaihoi.Value && bc.KhuVuc == idkhuvuc.Value);
             daiHoi = db.DaiHois.FirstOrDefault(dh => dh.ID == iddaihoi.Value && dh.IDKhuVuc == idkhuvuc.Value);
+            if (thongTinDaiHoi == null || thongTinBaoCao == null || daiHoi == null)
+            {
+                return HttpNotFound();
+            }
 
             // Đếm số lượng ủy viên một cách đồng bộ (không cần ToList)
             int SoLuongUyVien = db.UyViens.Where(dh => dh.IDDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value).Count();
@@ -33,7 +41,7 @@ namespace brivotix.Controllers
             string sourcePath = Server.MapPath("~/Content/khaibaodangvien.docx");
 
             // Tạo tranh file Word tạm thời
-            string tempFilePath = Path.GetTempFileName() + ".docx";
+            string tempFilePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".docx");
             // Edits go to a temp copy so the shared template in Content stays unchanged for later
             // requests.
             System.IO.File.Copy(sourcePath, tempFilePath, true);
@@ -154,19 +162,26 @@ namespace brivotix.Controllers
 
             // Sau khi xử lý xong, bây giờ chuyển tệp docx thành pdf dùng COM Interop (nếu cần PDF)
             var wordApp = new Microsoft.Office.Interop.Word.Application();
+            try
+            {
+                // Mở file docx và xuất ra PDF
+                var doc = wordApp.Documents.Open(tempFilePath);
+                // The name is a fresh GUID so that ViewKhaiDangVienBao's name check passes and
+                // concurrent requests never share a file.
+                string pdfTempFilePath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.pdf");
+                doc.SaveAs2(pdfTempFilePath, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatPDF);
+                doc.Close(Type.Missing);
 
-            // Mở file docx và xuất ra PDF
-            var doc = wordApp.Documents.Open(tempFilePath);
-            // The name is a fresh GUID so that ViewKhaiDangVienBao's name check passes and
-            // concurrent requests never share a file.
-            string pdfTempFilePath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.pdf");
-            doc.SaveAs2(pdfTempFilePath, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatPDF);
-            doc.Close(Type.Missing);
-            // Word runs as a separate process. Without Quit, each request leaves one running.
-            wordApp.Quit(Type.Missing);
-
-            // Trả kết quả
-            return RedirectToAction("ViewKhaiDangVienBao", new { filePath = pdfTempFilePath });
+                // Trả kết quả
+                return RedirectToAction("ViewKhaiDangVienBao", new { filePath = pdfTempFilePath });
+            }
+            finally
+            {
+                // Word runs as a separate process. Without Quit, also when opening or saving
+                // throws, each request leaves one running. The docx copy is no longer needed.
+                wordApp.Quit(Type.Missing);
+                System.IO.File.Delete(tempFilePath);
+            }
         }
 
         /// <summary>
@@ -182,7 +197,7 @@ namespace brivotix.Controllers
             string tempDir = Path.GetFullPath(Path.GetTempPath());
             string fileName = Path.GetFileName(fullPath);
             Guid reportId;
-            // Accept only the shape of path written at line 140: a file directly in the temp
+            // Accept only the shape of path KhaiBaoDangVienView writes: a file directly in the temp
             // folder, with a .pdf extension and a GUID as its name. Any other path returns 404.
             if (string.IsNullOrEmpty(fileName)
                 || !string.Equals(fullPath, Path.Combine(tempDir, fileName), StringComparison.OrdinalIgnoreCase)

@@ -15,21 +15,29 @@ namespace brivotix.Controllers
         /// <summary>
         /// Builds the minutes report from the khaibaodangvien.docx template for one congress and
         /// area. Returns it as a Word file. Every lookup below requires both iddaihoi and idkhuvuc;
-        /// a null for either throws at .Value.
+        /// a null for either gives 404.
         /// </summary>
         public ActionResult KhaiBaoDangVien(ThongTinBaoCao thongTinBaoCao, ThongTinDaiHoi thongTinDaiHoi, DaiHoi daiHoi, int? iddaihoi, int? idkhuvuc)
         {
+            if (iddaihoi == null || idkhuvuc == null)
+            {
+                return HttpNotFound();
+            }
             // The three lookups may return null. thongTinBaoCao, daiHoi and thongTinDaiHoi are
-            // dereferenced below without checks, so a missing row throws.
+            // dereferenced below, so a missing row gives 404.
             thongTinDaiHoi = db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value);
             thongTinBaoCao = db.ThongTinBaoCaos.FirstOrDefault(bc => bc.IDDaiHoi == iddaihoi.Value && bc.KhuVuc == idkhuvuc.Value);
             daiHoi = db.DaiHois.FirstOrDefault(dh => dh.ID == iddaihoi.Value && dh.IDKhuVuc == idkhuvuc.Value);
+            if (thongTinDaiHoi == null || thongTinBaoCao == null || daiHoi == null)
+            {
+                return HttpNotFound();
+            }
             int uyvien = db.UyViens.Where(dh => dh.IDDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value).Count();
             // Đường dẫn đến tệp tin mẫu
             string pathToTemplate = Server.MapPath("~/Content/khaibaodangvien.docx");
 
             // Đường dẫn tệp tin tạm thời
-            string pathToDocument = Path.GetTempFileName() + ".docx";
+            string pathToDocument = Path.GetTempFileName();
 
             // Sao chép tệp mẫu vào tệp tạm thời
             System.IO.File.Copy(pathToTemplate, pathToDocument, true);
@@ -172,8 +180,8 @@ namespace brivotix.Controllers
                 }
                 fileBytes = returnStream.ToArray();
             }
-            // The temp file is deleted only on success. An exception earlier leaves it, and the
-            // name from GetTempFileName without .docx, in the temp folder.
+            // The temp file is deleted only on success. An exception earlier leaves it in the temp
+            // folder.
             System.IO.File.Delete(pathToDocument);
             fileName = "KhaiBaoDangVien.docx";
         return File(fileBytes, "application/vnd.openxmlformats-officedocument.wordprocessingml.document", fileName);

@@ -21,11 +21,19 @@ namespace brivotix.Controllers
         public ActionResult BienBanView(ThongTinBaoCao thongTinBaoCao,
             ThongTinDaiHoi thongTinDaiHoi, DaiHoi daiHoi, int? iddaihoi, int? idkhuvuc, int? soban)
         {
+            if (iddaihoi == null || idkhuvuc == null)
+            {
+                return HttpNotFound();
+            }
             thongTinDaiHoi =
                 db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value);
             thongTinBaoCao =
                 db.ThongTinBaoCaos.FirstOrDefault(bc => bc.IDDaiHoi == iddaihoi.Value && bc.KhuVuc == idkhuvuc.Value);
             daiHoi = db.DaiHois.FirstOrDefault(dh => dh.ID == iddaihoi.Value && dh.IDKhuVuc == idkhuvuc.Value);
+            if (thongTinDaiHoi == null || thongTinBaoCao == null || daiHoi == null)
+            {
+                return HttpNotFound();
+            }
             var sodaibieu = db.UyViens.Where(dh => dh.IDDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value)
                 .Count();
             var socanbau = db.UngCuViens.Where(dh => dh.IDDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value)
@@ -35,7 +43,7 @@ namespace brivotix.Controllers
 
             // Đường dẫn tới file Word mẫu
             var templatePath = Server.MapPath("~/Content/bbt.docx");
-            var tempFilePath = Path.GetTempFileName() + ".docx"; // Đổi đuôi file để dễ kiểm tra
+            var tempFilePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".docx"); // Đổi đuôi file để dễ kiểm tra
 
             // Sao chép file Word mẫu để xử lý (để không làm thay đổi file gốc)
             System.IO.File.Copy(templatePath, tempFilePath, true);
@@ -193,24 +201,38 @@ namespace brivotix.Controllers
             // Khởi tạo đối tượng Word Application
 
             Application wordApp = new Application();
-            Microsoft.Office.Interop.Word.Documents wordDocuments = wordApp.Documents;
-            Microsoft.Office.Interop.Word.Document doc = wordDocuments.Open(tempFilePath);
-            string pdfPath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.pdf");
+            try
+            {
+                Microsoft.Office.Interop.Word.Documents wordDocuments = wordApp.Documents;
+                Microsoft.Office.Interop.Word.Document doc = wordDocuments.Open(tempFilePath);
+                string pdfPath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.pdf");
 
-            // Lưu tài liệu dưới dạng PDF
-            doc.SaveAs2(pdfPath, WdSaveFormat.wdFormatPDF);
-            doc.Close(); // Đóng tài liệu Word
+                // Lưu tài liệu dưới dạng PDF
+                doc.SaveAs2(pdfPath, WdSaveFormat.wdFormatPDF);
+                doc.Close(); // Đóng tài liệu Word
 
-            // Thoát khỏi Word
-            wordApp.Quit();
-
-            // Chuyển hướng tới trang ViewBienBan với filePath là đường dẫn file PDF
-            return RedirectToAction("ViewBienBan", new { filePath = pdfPath });
+                // Chuyển hướng tới trang ViewBienBan với filePath là đường dẫn file PDF
+                return RedirectToAction("ViewBienBan", new { filePath = pdfPath });
+            }
+            finally
+            {
+                // Thoát khỏi Word, cả khi mở hoặc lưu bị lỗi, và xóa bản sao Word tạm thời
+                wordApp.Quit();
+                System.IO.File.Delete(tempFilePath);
+            }
         }
 
 
         public ActionResult ViewBienBan(string filePath)
         {
+            // Only a GUID-named .pdf directly in the temp folder, as the view actions write it,
+            // is served.
+            Guid reportId;
+            if (!Guid.TryParse(Path.GetFileNameWithoutExtension(filePath ?? ""), out reportId))
+            {
+                return HttpNotFound();
+            }
+            filePath = Path.Combine(Path.GetTempPath(), reportId + ".pdf");
             // Kiểm tra nếu file không tồn tại
             if (!System.IO.File.Exists(filePath))
             {

@@ -24,18 +24,25 @@ namespace brivotix.Controllers
                                    int? iddaihoi, int? idkhuvuc, int? soban)
         {
           
-            // iddaihoi and idkhuvuc are read with .Value, so a request missing either one throws
-            // before any lookup runs. If no matching row exists, the later dereferences of
-            // thongTinBaoCao, daiHoi or thongTinDaiHoi throw as well.
+            // iddaihoi and idkhuvuc are read with .Value, and thongTinBaoCao, daiHoi and
+            // thongTinDaiHoi are dereferenced below, so a missing id or row gives 404.
+            if (iddaihoi == null || idkhuvuc == null)
+            {
+                return HttpNotFound();
+            }
             thongTinDaiHoi = db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value);
             thongTinBaoCao = db.ThongTinBaoCaos.FirstOrDefault(bc => bc.IDDaiHoi == iddaihoi.Value && bc.KhuVuc == idkhuvuc.Value);
             daiHoi = db.DaiHois.FirstOrDefault(dh => dh.ID == iddaihoi.Value && dh.IDKhuVuc == idkhuvuc.Value);
+            if (thongTinDaiHoi == null || thongTinBaoCao == null || daiHoi == null)
+            {
+                return HttpNotFound();
+            }
             int SoLuongUyVien = db.UyViens.Where(dh => dh.IDDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value).Count();
             int SoLuongUngCuVien= db.UngCuViens.Where(dh => dh.IDDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value).Count();
             string templatePath = Server.MapPath("~/Content/bbt.docx");
-            // GetTempFileName creates an empty file; the ".docx" suffix names a second path, and
-            // only that path is deleted afterwards.
-            string tempFilePath = Path.GetTempFileName() + ".docx";
+            // GetTempFileName creates an empty file; the template is copied over it, and that
+            // path is deleted afterwards.
+            string tempFilePath = Path.GetTempFileName();
 
             // Sao chép file mẫu
             System.IO.File.Copy(templatePath, tempFilePath, true);

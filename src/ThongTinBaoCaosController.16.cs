@@ -21,13 +21,21 @@ namespace brivotix.Controllers
     { 
         public ActionResult BienBanDVView(ThongTinBaoCao thongTinBaoCao , ThongTinDaiHoi thongTinDaiHoi , DaiHoi daiHoi, int? iddaihoi, int? idkhuvuc, int? soban)
         {
+            if (iddaihoi == null || idkhuvuc == null)
+            {
+                return HttpNotFound();
+            }
             thongTinDaiHoi = db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value);
             thongTinBaoCao = db.ThongTinBaoCaos.FirstOrDefault(bc => bc.IDDaiHoi == iddaihoi.Value && bc.KhuVuc == idkhuvuc.Value);
             daiHoi = db.DaiHois.FirstOrDefault(dh => dh.ID == iddaihoi.Value && dh.IDKhuVuc == idkhuvuc.Value);
+            if (thongTinDaiHoi == null || thongTinBaoCao == null || daiHoi == null)
+            {
+                return HttpNotFound();
+            }
             var soluongUyVien = db.UyViens.Where(dh => dh.IDDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value).Count();
             var sluongUYciên = db.UngCuViens.Where(dh => dh.IDDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value).Count();
             string templatePath = Server.MapPath("~/Content/bbtdv.docx"); // Path to your template file
-            string tempDocx = Path.GetTempFileName() + ".docx";
+            string tempDocx = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".docx");
             System.IO.File.Copy(templatePath, tempDocx, true);
             using (WordprocessingDocument currentDoc = WordprocessingDocument.Open(tempDocx, true))
             {
@@ -133,16 +141,31 @@ namespace brivotix.Controllers
                 currentDoc.MainDocumentPart.Document.Save();
             }
             var wordApp = new Microsoft.Office.Interop.Word.Application();
-            var wordDocuments = wordApp.Documents;
-            var wordDoc = wordDocuments.Open(tempDocx);
-            string pdfPath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.pdf");
-            wordDoc.SaveAs2(pdfPath, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatPDF);
-            wordDoc.Close();
-            wordApp.Quit();
-            return RedirectToAction("ViewBienBanDV", new { filePath = pdfPath });
+            try
+            {
+                var wordDocuments = wordApp.Documents;
+                var wordDoc = wordDocuments.Open(tempDocx);
+                string pdfPath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.pdf");
+                wordDoc.SaveAs2(pdfPath, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatPDF);
+                wordDoc.Close();
+                return RedirectToAction("ViewBienBanDV", new { filePath = pdfPath });
+            }
+            finally
+            {
+                wordApp.Quit();
+                System.IO.File.Delete(tempDocx);
+            }
         }
         public ActionResult ViewBienBanDV(string filePath)
         {
+            // Only a GUID-named .pdf directly in the temp folder, as the view actions write it,
+            // is served.
+            Guid reportId;
+            if (!Guid.TryParse(Path.GetFileNameWithoutExtension(filePath ?? ""), out reportId))
+            {
+                return HttpNotFound();
+            }
+            filePath = Path.Combine(Path.GetTempPath(), reportId + ".pdf");
             if (!System.IO.File.Exists(filePath))
             {
                 return HttpNotFound();

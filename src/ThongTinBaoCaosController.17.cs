@@ -14,23 +14,30 @@ namespace brivotix.Controllers
     {
         /// <summary>
         /// Builds the vote-count minutes for one congress and area by filling the bbtdv.docx
-        /// template and returns it as a download; iddaihoi and idkhuvuc must be non-null, since
-        /// .Value throws otherwise.
+        /// template and returns it as a download; a null iddaihoi or idkhuvuc gives 404.
         /// </summary>
         public ActionResult BienBanDV(ThongTinBaoCao thongTinBaoCao, ThongTinDaiHoi thongTinDaiHoi, DaiHoi daiHoi, int? iddaihoi, int? idkhuvuc, int? soban)
         {
+            if (iddaihoi == null || idkhuvuc == null)
+            {
+                return HttpNotFound();
+            }
             // The three bound parameters are overwritten by these lookups; if no matching row
-            // exists, the later property reads throw a NullReferenceException.
+            // exists, there is nothing to fill the minutes with.
             thongTinDaiHoi = db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value);
             thongTinBaoCao = db.ThongTinBaoCaos.FirstOrDefault(bc => bc.IDDaiHoi == iddaihoi.Value && bc.KhuVuc == idkhuvuc.Value);
             daiHoi = db.DaiHois.FirstOrDefault(dh => dh.ID == iddaihoi.Value && dh.IDKhuVuc == idkhuvuc.Value);
+            if (thongTinDaiHoi == null || thongTinBaoCao == null || daiHoi == null)
+            {
+                return HttpNotFound();
+            }
 
             int SoLuongUyVien = db.UyViens.Where(dh => dh.IDDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value).Count();
             int SoLuongUngCu = db.UngCuViens.Where(dh => dh.IDDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value).Count();
             string gitfile = Server.MapPath("~/Content/bbtdv.docx");
-            // GetTempFileName creates an empty file and ".docx" is appended to that name, so the
-            // extension-less file is left behind in the temp folder.
-            string filepath = Path.GetTempFileName() + ".docx";
+            // GetTempFileName creates an empty file; the template is copied over it, and that
+            // path is deleted afterwards.
+            string filepath = Path.GetTempFileName();
             // The template is copied and only the copy is opened for editing, so the template
             // under Content stays unchanged.
             System.IO.File.Copy(gitfile, filepath, true);

@@ -99,8 +99,8 @@ namespace brivotix.Controllers
             {
                 var ungCuVien = results[i];
                 double tyle = 0;
-                // Any checked ballot makes totalCount positive; with none, every share stays 0 and
-                // prints as 0.00%.
+                // Any checked ballot makes totalCount positive; with none, or with no valid
+                // delegates to divide by, every share stays 0 and prints as 0.00%.
                 if (totalCount > 0)
                 {
                     // Only this exact type string divides by valid delegates; every other value,
@@ -109,11 +109,11 @@ namespace brivotix.Controllers
                     if (congresstype == "Đại hội đại biểu")
                     {
                         // 45 votes against 90 valid delegates gives 50.00%.
-                        tyle = (ungCuVien.SoPhieu / (double)validdels) * 100;
+                        tyle = validdels > 0 ? (ungCuVien.SoPhieu / (double)validdels) * 100 : 0;
                     }
                     else
                     {
-                        tyle = (ungCuVien.SoPhieu / (double)validoffical) * 100;
+                        tyle = validoffical > 0 ? (ungCuVien.SoPhieu / (double)validoffical) * 100 : 0;
                     }
 
 

@@ -19,15 +19,21 @@ namespace brivotix.Controllers
         public ActionResult KetQuaKiemPhieuBauCuView(ThongTinBaoCao thongTinBaoCao, ThongTinDaiHoi thongTinDaiHoi, int? iddaihoi, int? idkhuvuc)
         {
             // Both ids must be supplied, because .Value throws InvalidOperationException when they
-            // are null. A missing ThongTinDaiHoi or ThongTinBaoCao row makes the property reads
-            // below throw NullReferenceException.
+            // are null. Without a ThongTinDaiHoi or ThongTinBaoCao row there is nothing to report.
+            if (iddaihoi == null || idkhuvuc == null)
+            {
+                return HttpNotFound();
+            }
             thongTinDaiHoi = db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value);
             thongTinBaoCao = db.ThongTinBaoCaos.FirstOrDefault(bc => bc.IDDaiHoi == iddaihoi.Value && bc.KhuVuc == idkhuvuc.Value);
+            if (thongTinDaiHoi == null || thongTinBaoCao == null)
+            {
+                return HttpNotFound();
+            }
             string templatePath = Server.MapPath("~/Content/test.docx");
-            // GetTempFileName creates an empty file. Appending ".docx" gives a second, distinct
-            // path that Word can recognise by extension. Copy must overwrite because it runs
-            // against a fresh path.
-            string tempFilePath = Path.GetTempFileName() + ".docx";
+            // A fresh GUID name in the temp folder, with the ".docx" extension Word recognises.
+            // Copy must overwrite because it runs against a fresh path.
+            string tempFilePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".docx");
             System.IO.File.Copy(templatePath, tempFilePath, true);
 
             using (DocumentFormat.OpenXml.Packaging.WordprocessingDocument doc = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(tempFilePath, true))
@@ -82,26 +88,33 @@ namespace brivotix.Controllers
 
             // Tạo ứng dụng Word và mở file Word
             var wordApplication = new Microsoft.Office.Interop.Word.Application();
-            var wordDocuments = wordApplication.Documents;
-            // Word opens the file only after the using block above has closed the Open XML
-            // package. Otherwise the file would still be held open with unsaved changes.
-            var wordDocument = wordDocuments.Open(tempFilePath);
+            try
+            {
+                var wordDocuments = wordApplication.Documents;
+                // Word opens the file only after the using block above has closed the Open XML
+                // package. Otherwise the file would still be held open with unsaved changes.
+                var wordDocument = wordDocuments.Open(tempFilePath);
 
-            // Đường dẫn tạm thời để lưu PDF
-            string pdfFilePath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.pdf");
+                // Đường dẫn tạm thời để lưu PDF
+                string pdfFilePath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.pdf");
 
-            // Lưu tài liệu Word dưới dạng PDF
-            wordDocument.SaveAs2(pdfFilePath, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatPDF);
+                // Lưu tài liệu Word dưới dạng PDF
+                wordDocument.SaveAs2(pdfFilePath, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatPDF);
 
-            // Đóng ứng dụng Word
-            wordDocument.Close();
-            // Quit ends the Word process started by this request. Word is started again for every
-            // call.
-            wordApplication.Quit();
+                // Đóng ứng dụng Word
+                wordDocument.Close();
 
-            // Only the file name goes into the redirect. ViewKQKMBC rebuilds the full path inside
-            // the temp folder, so the client never sees or chooses a directory.
-            return RedirectToAction("ViewKQKMBC", new { filePath = Path.GetFileName(pdfFilePath) });
+                // Only the file name goes into the redirect. ViewKQKMBC rebuilds the full path inside
+                // the temp folder, so the client never sees or chooses a directory.
+                return RedirectToAction("ViewKQKMBC", new { filePath = Path.GetFileName(pdfFilePath) });
+            }
+            finally
+            {
+                // Quit ends the Word process started by this request, also when opening or saving
+                // throws. Word is started again for every call. The Word copy is no longer needed.
+                wordApplication.Quit();
+                System.IO.File.Delete(tempFilePath);
+            }
         }
 
         public ActionResult ViewKQKMBC(string filePath)
@@ -143,8 +156,16 @@ namespace brivotix.Controllers
         [HttpPost]
         public ActionResult KetQuaKiemPhieuBauCu(ThongTinBaoCao thongTinBaoCao, ThongTinDaiHoi thongTinDaiHoi, int? iddaihoi, int? idkhuvuc)
         {
+            if (iddaihoi == null || idkhuvuc == null)
+            {
+                return HttpNotFound();
+            }
             thongTinDaiHoi = db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value);
             thongTinBaoCao = db.ThongTinBaoCaos.FirstOrDefault(bc => bc.IDDaiHoi == iddaihoi.Value && bc.KhuVuc == idkhuvuc.Value);
+            if (thongTinDaiHoi == null || thongTinBaoCao == null)
+            {
+                return HttpNotFound();
+            }
             string templatePath = Server.MapPath("~/Content/test.docx");
             // This path keeps the .tmp extension. The Open XML SDK reads the package by content,
             // so the extension does not matter here, and no Word conversion follows.

@@ -100,8 +100,7 @@ namespace brivotix.Controllers
                 var item = timkiem[i];
                 var dataRow = new TableRow();
                 double tyle = 0;
-                // This guard checks only the ballot count, not the chosen denominator. With no
-                // ballots, every percentage stays at 0.00%.
+                // With no ballots, or no participants to divide by, the percentage stays at 0.00%.
                 if (SoCBBC > 0)
                 {
                     // The percentage denominator depends on an exact match of the congress type.
@@ -109,11 +108,11 @@ namespace brivotix.Controllers
                     // meeting row, this type is "" and the other denominator is used.
                     if (tendaihoi == "Đại hội đại biểu")
                     {
-                        tyle = (double)item.SoPhieu / Songuoithamgiack * 100;
+                        tyle = Songuoithamgiack > 0 ? (double)item.SoPhieu / Songuoithamgiack * 100 : 0;
                     }
                     else
                     {
-                        tyle = (double)item.SoPhieu / Songuoithamgiakcb * 100;
+                        tyle = Songuoithamgiakcb > 0 ? (double)item.SoPhieu / Songuoithamgiakcb * 100 : 0;
                     }
                 }
                 dataRow.Append(

@@ -24,11 +24,18 @@ namespace brivotix.Controllers
         public ActionResult DanhSachTrungCu(ThongTinBaoCao thongTinBaoCao, ThongTinDaiHoi thongTinDaiHoi, int? iddaihoi ,int? idkhuvuc, string selectionOption)
         {
 
-            // iddaihoi and idkhuvuc must both have values; .Value throws on null before any query
-            // runs.
+            // iddaihoi and idkhuvuc must both have values; .Value throws on null.
+            if (iddaihoi == null || idkhuvuc == null)
+            {
+                return HttpNotFound();
+            }
             thongTinDaiHoi = db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value);
 
             thongTinBaoCao = db.ThongTinBaoCaos.FirstOrDefault(bc => bc.IDDaiHoi == iddaihoi.Value && bc.KhuVuc == idkhuvuc.Value);
+            if (thongTinBaoCao == null)
+            {
+                return HttpNotFound();
+            }
 
             // Đường dẫn đến tệp hiện có
             string templatePath = Server.MapPath("~/Content/test2.docx");

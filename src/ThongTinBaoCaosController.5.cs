@@ -23,15 +23,22 @@ namespace brivotix.Controllers
 
         public ActionResult DanhSachTrungCuView(ThongTinBaoCao thongTinBaoCao, ThongTinDaiHoi thongTinDaiHoi, int? iddaihoi, int? idkhuvuc, string selectionOption)
         {
-            // iddaihoi and idkhuvuc must both be supplied; .Value throws on null. If no record
-            // matches, thongTinBaoCao is null and the replacements below throw.
+            // iddaihoi and idkhuvuc must both be supplied; .Value throws on null. Without a
+            // report record there is nothing to fill the template with.
+            if (iddaihoi == null || idkhuvuc == null)
+            {
+                return HttpNotFound();
+            }
             thongTinDaiHoi = db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value);
             thongTinBaoCao = db.ThongTinBaoCaos.FirstOrDefault(bc => bc.IDDaiHoi == iddaihoi.Value && bc.KhuVuc == idkhuvuc.Value);
+            if (thongTinBaoCao == null)
+            {
+                return HttpNotFound();
+            }
 
             string templatePath = Server.MapPath("~/Content/test2.docx");
-            // GetTempFileName creates an empty file; appending ".docx" gives a second path, so the
-            // copy writes to that new name and the empty file stays in the temp folder.
-            string tempFilePath = Path.GetTempFileName() + ".docx";
+            // A fresh GUID name in the temp folder, with the ".docx" extension Word recognises.
+            string tempFilePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".docx");
             System.IO.File.Copy(templatePath, tempFilePath, true);
 
             // Sử dụng OpenXml để xử lý tài liệu mẫu
@@ -79,19 +86,26 @@ namespace brivotix.Controllers
             // Word must be installed on the server; the document is opened from the temp file
             // saved above, so the OpenXml using block has to close first.
             Microsoft.Office.Interop.Word.Application wordApp = new Microsoft.Office.Interop.Word.Application();
-            Microsoft.Office.Interop.Word.Documents documents = wordApp.Documents;
-            object fileName = tempFilePath;
-            Microsoft.Office.Interop.Word.Document doc1 = documents.Open(ref fileName);
-            // A fresh Guid name gives each request its own PDF and is the shape ViewDSTC requires
-            // before it will serve the file.
-            string pdfFilePath = Path.Combine(Path.GetTempPath(), string.Format("{0}.pdf", Guid.NewGuid()));
-            doc1.SaveAs2(pdfFilePath, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatPDF);
-            doc1.Close();
-            // Quit ends the Word process started for this request; an exception before this line
-            // leaves it running.
-            wordApp.Quit();
-            // Nhúng đường dẫn đến phương thức ViewDSTC vào phản hồi JSON
-            return Json(new { PdfPath = Url.Action("ViewDSTC", new { filePath = pdfFilePath }) });
+            try
+            {
+                Microsoft.Office.Interop.Word.Documents documents = wordApp.Documents;
+                object fileName = tempFilePath;
+                Microsoft.Office.Interop.Word.Document doc1 = documents.Open(ref fileName);
+                // A fresh Guid name gives each request its own PDF and is the shape ViewDSTC requires
+                // before it will serve the file.
+                string pdfFilePath = Path.Combine(Path.GetTempPath(), string.Format("{0}.pdf", Guid.NewGuid()));
+                doc1.SaveAs2(pdfFilePath, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatPDF);
+                doc1.Close();
+                // Nhúng đường dẫn đến phương thức ViewDSTC vào phản hồi JSON
+                return Json(new { PdfPath = Url.Action("ViewDSTC", new { filePath = pdfFilePath }) });
+            }
+            finally
+            {
+                // Quit ends the Word process started for this request, also when opening or saving
+                // throws; the Word copy is no longer needed.
+                wordApp.Quit();
+                System.IO.File.Delete(tempFilePath);
+            }
 
         }
         public ActionResult ViewDSTC(string filePath)
@@ -124,8 +138,16 @@ namespace brivotix.Controllers
         [HttpPost]
         public ActionResult Chitietphieubau(ThongTinBaoCao thongTinBaoCao, ThongTinDaiHoi thongTinDaiHoi, int? iddaihoi, int? idkhuvuc)
         {
+            if (iddaihoi == null || idkhuvuc == null)
+            {
+                return HttpNotFound();
+            }
             thongTinDaiHoi = db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value);
             thongTinBaoCao = db.ThongTinBaoCaos.FirstOrDefault(bc => bc.IDDaiHoi == iddaihoi.Value && bc.KhuVuc == idkhuvuc.Value);
+            if (thongTinBaoCao == null)
+            {
+                return HttpNotFound();
+            }
             // Đường dẫn đến mẫu Word
             string templatePath = Server.MapPath("~/Content/template3.docx");
 

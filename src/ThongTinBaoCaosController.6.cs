@@ -15,11 +15,12 @@ namespace brivotix.Controllers
     {
         private DocumentFormat.OpenXml.Wordprocessing.Table Chitiet(int? iddaihoi, int? idkhuvuc)
         {
-            // Returns one row per ballot-candidate pair, and all of them are loaded into memory
-            // before any rows are built. With no matches, the table holds only the column
-            // headings.
+            // Returns one row per ballot-candidate pair, in ballot order so each ballot's rows are
+            // adjacent, and all of them are loaded into memory before any rows are built. With no
+            // matches, the table holds only the column headings.
             var model = db.PhieuBaus
                 .Where(pb => pb.IDDaiHoi == iddaihoi && pb.KhuVuc == idkhuvuc)
+                .OrderBy(pb => pb.ID).ThenBy(pb => pb.IDUngCuVien)
                 .Select(pb => new PhieuBauViewModel
                 {
                     ID = pb.ID,

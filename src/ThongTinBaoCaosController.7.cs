@@ -21,14 +21,22 @@ namespace brivotix.Controllers
     {
         public ActionResult ChitietphieubauView(ThongTinBaoCao thongTinBaoCao, ThongTinDaiHoi thongTinDaiHoi, int? iddaihoi, int? idkhuvuc)
         {
+            if (iddaihoi == null || idkhuvuc == null)
+            {
+                return HttpNotFound();
+            }
             thongTinDaiHoi = db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value);
             thongTinBaoCao = db.ThongTinBaoCaos.FirstOrDefault(bc => bc.IDDaiHoi == iddaihoi.Value && bc.KhuVuc == idkhuvuc.Value);
+            if (thongTinBaoCao == null)
+            {
+                return HttpNotFound();
+            }
 
             // Đường dẫn đến tệp tin template.docx
             string templatePath = Server.MapPath("~/Content/template3.docx");
 
             // Tạo một bản sao của template.docx thay thế placeholder bằng dữ liệu thực tế
-            string tempFilePath = Path.GetTempFileName() + ".docx"; // Tạo bản sao tạm thời với đuôi .docx
+            string tempFilePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".docx"); // Tạo bản sao tạm thời với đuôi .docx
             System.IO.File.Copy(templatePath, tempFilePath, true);
 
             using (WordprocessingDocument doc = WordprocessingDocument.Open(tempFilePath, true))
@@ -63,25 +71,38 @@ namespace brivotix.Controllers
             }
             // Khởi tạo ứng dụng Word
             Microsoft.Office.Interop.Word.Application wordApp = new Microsoft.Office.Interop.Word.Application();
+            try
+            {
+                // Mở tệp Word
+                var wordDocument = wordApp.Documents.Open(tempFilePath);
 
-            // Mở tệp Word
-            var wordDocument = wordApp.Documents.Open(tempFilePath);
+                // Đường dẫn đến tệp PDF đầu ra
+                string pdfFilePath = Path.Combine(Path.GetTempPath(), string.Format("{0}.pdf", Guid.NewGuid()));
 
-            // Đường dẫn đến tệp PDF đầu ra
-            string pdfFilePath = Path.Combine(Path.GetTempPath(), string.Format("{0}.pdf", Guid.NewGuid()));
+                // Lưu tệp Word dưới dạng PDF
+                wordDocument.SaveAs2(pdfFilePath, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatPDF);
 
-            // Lưu tệp Word dưới dạng PDF
-            wordDocument.SaveAs2(pdfFilePath, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatPDF);
-
-            // Đóng tệp Word
-            ((Microsoft.Office.Interop.Word._Document)wordDocument).Close();
-
-            // Đóng ứng dụng Word
-            ((Microsoft.Office.Interop.Word._Application)wordApp).Quit();
-            return RedirectToAction("ViewCTPB", new { filePath = pdfFilePath });
+                // Đóng tệp Word
+                ((Microsoft.Office.Interop.Word._Document)wordDocument).Close();
+                return RedirectToAction("ViewCTPB", new { filePath = pdfFilePath });
+            }
+            finally
+            {
+                // Đóng ứng dụng Word, cả khi mở hoặc lưu bị lỗi, và xóa bản sao Word tạm thời
+                ((Microsoft.Office.Interop.Word._Application)wordApp).Quit();
+                System.IO.File.Delete(tempFilePath);
+            }
         }
         public ActionResult ViewCTPB(string filePath)
         {
+            // Only a GUID-named .pdf directly in the temp folder, as the view actions write it,
+            // is served.
+            Guid reportId;
+            if (!Guid.TryParse(Path.GetFileNameWithoutExtension(filePath ?? ""), out reportId))
+            {
+                return HttpNotFound();
+            }
+            filePath = Path.Combine(Path.GetTempPath(), reportId + ".pdf");
             if (!System.IO.File.Exists(filePath))
             {
                 return HttpNotFound();
@@ -93,9 +114,16 @@ namespace brivotix.Controllers
         [HttpPost]
         public ActionResult Phanloaiphieu(ThongTinBaoCao thongTinBaoCao, ThongTinDaiHoi thongTinDaiHoi, int? iddaihoi, int? idkhuvuc)
         {
-
+            if (iddaihoi == null || idkhuvuc == null)
+            {
+                return HttpNotFound();
+            }
             thongTinDaiHoi = db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value);
             thongTinBaoCao = db.ThongTinBaoCaos.FirstOrDefault(bc => bc.IDDaiHoi == iddaihoi.Value && bc.KhuVuc == idkhuvuc.Value);
+            if (thongTinBaoCao == null)
+            {
+                return HttpNotFound();
+            }
             // Đường dẫn đến tệp tin template.docx
             string templatePath = Server.MapPath("~/Content/template4.docx");
 

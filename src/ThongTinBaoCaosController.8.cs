@@ -18,10 +18,18 @@ namespace brivotix.Controllers
     {
         public ActionResult PhanloaiphieuView(ThongTinBaoCao thongTinBaoCao, ThongTinDaiHoi thongTinDaiHoi, int? iddaihoi, int? idkhuvuc)
         {
+            if (iddaihoi == null || idkhuvuc == null)
+            {
+                return HttpNotFound();
+            }
             thongTinDaiHoi = db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value);
             thongTinBaoCao = db.ThongTinBaoCaos.FirstOrDefault(bc => bc.IDDaiHoi == iddaihoi.Value && bc.KhuVuc == idkhuvuc.Value);
+            if (thongTinBaoCao == null)
+            {
+                return HttpNotFound();
+            }
             var templatePath = Server.MapPath("~/Content/template4.docx");
-            var filePath = Path.GetTempFileName() + ".docx";
+            var filePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".docx");
             System.IO.File.Copy(templatePath, filePath, true);
 
             using (var doc = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(filePath, true))
@@ -46,18 +54,33 @@ namespace brivotix.Controllers
             }
 
             var word = new Microsoft.Office.Interop.Word.Application();
-            var documents = word.Documents;
-            var doc1 = documents.Open(filePath);
-            string pdfPath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.pdf");
-            doc1.SaveAs2(pdfPath, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatPDF);
-            doc1.Close();
-            word.Quit();
+            try
+            {
+                var documents = word.Documents;
+                var doc1 = documents.Open(filePath);
+                string pdfPath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.pdf");
+                doc1.SaveAs2(pdfPath, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatPDF);
+                doc1.Close();
 
-            return RedirectToAction("ViewCTPB", new { filePath = pdfPath });
+                return RedirectToAction("ViewCTPB", new { filePath = pdfPath });
+            }
+            finally
+            {
+                word.Quit();
+                System.IO.File.Delete(filePath);
+            }
         }
 
         public ActionResult ViewPLP(string filePath)
         {
+            // Only a GUID-named .pdf directly in the temp folder, as the view actions write it,
+            // is served.
+            Guid reportId;
+            if (!Guid.TryParse(Path.GetFileNameWithoutExtension(filePath ?? ""), out reportId))
+            {
+                return HttpNotFound();
+            }
+            filePath = Path.Combine(Path.GetTempPath(), reportId + ".pdf");
             if (!System.IO.File.Exists(filePath))
             {
                 return HttpNotFound();

@@ -17,12 +17,20 @@ namespace brivotix.Controllers
         [HttpPost]
         public ActionResult KhaiBaoView(ThongTinBaoCao thongTinBaoCao, ThongTinDaiHoi thongTinDaiHoi, DaiHoi daiHoi, int? iddaihoi, int? idkhuvuc)
         {
+            if (iddaihoi == null || idkhuvuc == null)
+            {
+                return HttpNotFound();
+            }
             thongTinDaiHoi = db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value);
             thongTinBaoCao = db.ThongTinBaoCaos.FirstOrDefault(bc => bc.IDDaiHoi == iddaihoi.Value && bc.KhuVuc == idkhuvuc.Value);
             daiHoi = db.DaiHois.FirstOrDefault(dh => dh.ID == iddaihoi.Value && dh.IDKhuVuc == idkhuvuc.Value);
+            if (thongTinDaiHoi == null || thongTinBaoCao == null || daiHoi == null)
+            {
+                return HttpNotFound();
+            }
             int soLuongUyVien = db.UyViens.Where(dh => dh.IDDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value).Count();
             var path = Server.MapPath("~/Content/khaibao.docx");
-            var tempPath = Path.GetTempFileName() + ".docx";
+            var tempPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".docx");
             System.IO.File.Copy(path, tempPath, true);
             using (WordprocessingDocument doc = WordprocessingDocument.Open(tempPath, true))
             {
@@ -104,17 +112,32 @@ namespace brivotix.Controllers
             }
 
             Application wordApplication = new Application();
-            Microsoft.Office.Interop.Word.Documents documents = wordApplication.Documents;
-            Microsoft.Office.Interop.Word.Document document = documents.Open(tempPath);
-            string pdfPath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.pdf");
-            document.SaveAs2(pdfPath, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatPDF);
-            document.Close();
-            wordApplication.Quit();
-            return RedirectToAction("ViewKhaiBao", new { filePath = pdfPath });
+            try
+            {
+                Microsoft.Office.Interop.Word.Documents documents = wordApplication.Documents;
+                Microsoft.Office.Interop.Word.Document document = documents.Open(tempPath);
+                string pdfPath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.pdf");
+                document.SaveAs2(pdfPath, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatPDF);
+                document.Close();
+                return RedirectToAction("ViewKhaiBao", new { filePath = pdfPath });
+            }
+            finally
+            {
+                wordApplication.Quit();
+                System.IO.File.Delete(tempPath);
+            }
         }
 
         public ActionResult ViewKhaiBao(string filePath)
         {
+            // Only a GUID-named .pdf directly in the temp folder, as the view actions write it,
+            // is served.
+            Guid reportId;
+            if (!Guid.TryParse(Path.GetFileNameWithoutExtension(filePath ?? ""), out reportId))
+            {
+                return HttpNotFound();
+            }
+            filePath = Path.Combine(Path.GetTempPath(), reportId + ".pdf");
             if (!System.IO.File.Exists(filePath))
             {
                 return HttpNotFound();

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text.Json;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
@@ -40,10 +41,18 @@ namespace brivotix.Tests
             site = data.Site;
         }
 
+        // Word copies and empty temp files the site left in the temp folder.
+        static string[] TempFiles()
+        {
+            return Directory.GetFiles(Path.GetTempPath()).Where(f => f.EndsWith(".docx") || f.EndsWith(".tmp")).ToArray();
+        }
+
         // The Word download: no placeholder left, and the body-level tables' rows.
         (string Text, string[] Tables) Word(string action, params (string, string)[] extra)
         {
+            var before = TempFiles();
             var page = site.Post("/ThongTinBaoCaos/" + action, new[] { ("iddaihoi", "1"), ("idkhuvuc", "1") }.Concat(extra).ToArray());
+            Assert.Empty(TempFiles().Except(before));
             Assert.Equal("application/vnd.openxmlformats-officedocument.wordprocessingml.document", page.ContentType);
             using (var document = WordprocessingDocument.Open(new MemoryStream(page.Bytes), false))
             {
@@ -60,7 +69,9 @@ namespace brivotix.Tests
         // The PDF view, as text.
         string Pdf(string action, params (string, string)[] extra)
         {
+            var before = TempFiles();
             var page = site.Post("/ThongTinBaoCaos/" + action, new[] { ("iddaihoi", "1"), ("idkhuvuc", "1") }.Concat(extra).ToArray());
+            Assert.Empty(TempFiles().Except(before));
             if (page.ContentType == "application/json")
             {
                 page = site.Get(JsonDocument.Parse(page.Html).RootElement.GetProperty("PdfPath").GetString());
@@ -134,6 +145,45 @@ namespace brivotix.Tests
             Assert.Contains("PHÂN LOẠI PHIẾU BẦU", pdf);
             Assert.Contains("Phiếu thiếu 1", pdf);
             Assert.Equal(view.Bytes, site.Get(view.Url.Replace("/ViewCTPB?", "/ViewPLP?")).Bytes);
+        }
+
+        [Fact]
+        public void ReportsOfACongressWithoutFactsAreNotFound()
+        {
+            foreach (var action in new[] { "KetQuaKiemPhieuBauCu", "DanhSachTrungCu", "Chitietphieubau", "Phanloaiphieu", "KhaiBao", "KhaiBaoDangVien", "BienBan", "BienBanDV" })
+            {
+                Assert.Equal(HttpStatusCode.NotFound, site.Post("/ThongTinBaoCaos/" + action, ("iddaihoi", "2"), ("idkhuvuc", "2")).Status);
+                Assert.Equal(HttpStatusCode.NotFound, site.Post("/ThongTinBaoCaos/" + action + "View", ("iddaihoi", "2"), ("idkhuvuc", "2")).Status);
+                Assert.Equal(HttpStatusCode.NotFound, site.Post("/ThongTinBaoCaos/" + action + "View").Status);
+            }
+        }
+
+        [Fact]
+        public void PdfViewsServeOnlyReportPdfs()
+        {
+            string webConfig = Path.Combine(Environment.GetEnvironmentVariable("SITE_DIR"), "Web.config");
+            foreach (var view in new[] { "ViewKQKMBC", "ViewDSTC", "ViewCTPB", "ViewPLP", "ViewKhaiBao", "ViewKhaiDangVienBao", "ViewBienBan", "ViewBienBanDV" })
+            {
+                Assert.Equal(HttpStatusCode.NotFound, site.Get("/ThongTinBaoCaos/" + view + "?filePath=" + Uri.EscapeDataString(webConfig)).Status);
+            }
+        }
+
+        [Fact]
+        public void SharesOfACongressWithNoValidDelegatesAreZero()
+        {
+            Site.Sql("INSERT INTO ThongTinBaoCao (IDDaiHoi, KhuVuc, TenToChucDang) VALUES (3, 2, 'Chi bộ 3');" +
+                "INSERT INTO ThongTinDaiHoi (IdDaiHoi, KhuVuc, CongressType, NumberOfVoters) VALUES (3, 2, 'Đại hội đảng viên', 1);" +
+                "INSERT INTO UngCuVien (ID, IDDaiHoi, KhuVuc, Dem, Ten) VALUES (1, 3, 2, 'Nguyễn Văn', 'An');" +
+                "INSERT INTO PhieuBau (ID, IDUngCuVien, IDDaiHoi, KhuVuc, IsCheck) VALUES (1, 1, 3, 2, 1);");
+            foreach (var option in new[] { "all", "trungcu" })
+            {
+                var page = site.Post("/ThongTinBaoCaos/DanhSachTrungCu", ("iddaihoi", "3"), ("idkhuvuc", "2"), ("selectionOption", option));
+                using (var document = WordprocessingDocument.Open(new MemoryStream(page.Bytes), false))
+                {
+                    var row = document.MainDocumentPart.Document.Body.Descendants<TableRow>().Last();
+                    Assert.Equal("1Nguyễn Văn An10.00%", row.InnerText);
+                }
+            }
         }
 
         [Fact]
