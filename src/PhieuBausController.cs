@@ -23,6 +23,7 @@ namespace brivotix.Controllers
 
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult ThemPhieuBau(int[] selectedCandidates, int? numberOfCopies, string quickSubmit, int iddaihoi, int idkhuvuc)
         {
             var thongTinDaiHoi = db.ThongTinDaiHois.FirstOrDefault(ucv => ucv.IdDaiHoi == iddaihoi && ucv.KhuVuc == idkhuvuc);
@@ -126,7 +127,7 @@ namespace brivotix.Controllers
 
             int pageSize = 10;
             int pageNumber = page ?? 1;
-            var pagedPhieuBaus = phieuBausQuery.ToList().ToPagedList(pageNumber, pageSize);
+            var pagedPhieuBaus = phieuBausQuery.OrderBy(pb => pb.ID).ThenBy(pb => pb.IDUngCuVien).ToList().ToPagedList(pageNumber, pageSize);
 
             // Lưu ID của trang cuối cùng của trang trước đó
             int? previousPageLastId = null;

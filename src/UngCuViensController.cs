@@ -149,6 +149,7 @@ namespace brivotix.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Save(string data, int IDDaiHoi, int IDKhuVuc)
         {
             try
@@ -190,6 +191,7 @@ namespace brivotix.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Delete(int ID, int IDDaiHoi, int IDKhuVuc)
         {
             try
@@ -211,6 +213,7 @@ namespace brivotix.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Import(HttpPostedFileBase file, int iddaihoi, int idkhuvuc)
         {
             try
@@ -223,7 +226,7 @@ namespace brivotix.Controllers
                         var worksheet = package.Workbook.Worksheets.First();
                         if (worksheet.Dimension == null || worksheet.Dimension.End.Row <= 1)
                         {
-                            ModelState.AddModelError("", "File không có dữ liệu hoặc không đúng định dạng!");
+                            TempData["ErrorMessage"] = "File không có dữ liệu hoặc không đúng định dạng!";
                             return RedirectToAction("Index", new
                             {
                                 iddaihoi = iddaihoi,
@@ -246,7 +249,7 @@ namespace brivotix.Controllers
 
                             if (!int.TryParse(worksheet.Cells[row, 1].Text, out int id))
                             {
-                                ModelState.AddModelError("", $"ID không hợp lệ tại dòng {row}.");
+                                TempData["ErrorMessage"] += $"ID không hợp lệ tại dòng {row}. ";
                                 continue;
                             }
                             if (existingIDs.Contains(id))
@@ -277,7 +280,7 @@ namespace brivotix.Controllers
                 }
                 else
                 {
-                    ModelState.AddModelError("", "Vui lòng chọn file để import.");
+                    TempData["ErrorMessage"] = "Vui lòng chọn file để import.";
                 }
 
                 return RedirectToAction("Index", new
@@ -288,7 +291,7 @@ namespace brivotix.Controllers
             }
             catch (Exception ex)
             {
-                ModelState.AddModelError("", "Có lỗi xảy ra trong quá trình import: " + ex.Message);
+                TempData["ErrorMessage"] = "Có lỗi xảy ra trong quá trình import: " + ex.Message;
                 return RedirectToAction("Index", new
                 {
                     iddaihoi = iddaihoi,

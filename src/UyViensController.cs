@@ -155,6 +155,7 @@ namespace brivotix.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Save(string data, int IDDaiHoi, int IDKhuVuc)
         {
             try
@@ -213,6 +214,7 @@ namespace brivotix.Controllers
         }
         //POST: UyViens/Delete/5
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Delete(int ID, int IDDaiHoi, int IDKhuVuc)
         {
             try
@@ -238,7 +240,7 @@ namespace brivotix.Controllers
 
 
         [HttpPost]
-
+        [ValidateAntiForgeryToken]
         public ActionResult Import(HttpPostedFileBase file, int iddaihoi, int idkhuvuc)
         {
             try
@@ -251,7 +253,7 @@ namespace brivotix.Controllers
 
                         if (worksheet.Dimension == null || worksheet.Dimension.End.Row <= 1)
                         {
-                            ModelState.AddModelError("", "File không có dữ liệu hoặc không đúng định dạng!");
+                            TempData["ErrorMessage"] = "File không có dữ liệu hoặc không đúng định dạng!";
                             return RedirectToAction("Index", new { iddaihoi = iddaihoi, idkhuvuc = idkhuvuc });
                         }
 
@@ -274,14 +276,16 @@ namespace brivotix.Controllers
                             // Xử lý giá trị ID thủ công
                             if (!int.TryParse(worksheet.Cells[row, 1].Text, out int id))
                             {
-                                ModelState.AddModelError("", $"ID không hợp lệ tại dòng {row}.");
+                                TempData["ErrorMessage"] += $"ID không hợp lệ tại dòng {row}. ";
                                 continue; // Bỏ qua dòng không hợp lệ
                             }
 
                             // Xử lý trùng ID trong tệp
                             if (existingIds.Contains(id))
                             {
-                                id = newIdStart; // Gán ID mới từ danh sách xử lý
+                                while (existingIds.Contains(newIdStart))
+                                    newIdStart++;
+                                id = newIdStart; // Gán ID mới chưa dùng
                             }
 
                             var uyVien = new UyVien
@@ -304,14 +308,14 @@ namespace brivotix.Controllers
                 }
                 else
                 {
-                    ModelState.AddModelError("", "Vui lòng chọn file để import.");
+                    TempData["ErrorMessage"] = "Vui lòng chọn file để import.";
                 }
 
                 return RedirectToAction("Index", new { iddaihoi = iddaihoi, idkhuvuc = idkhuvuc });
             }
             catch (Exception ex)
             {
-                ModelState.AddModelError("", "Có lỗi xảy ra trong quá trình import: " + ex.Message);
+                TempData["ErrorMessage"] = "Có lỗi xảy ra trong quá trình import: " + ex.Message;
                 return RedirectToAction("Index", new { iddaihoi = iddaihoi, idkhuvuc = idkhuvuc });
             }
         }

@@ -29,20 +29,20 @@ namespace brivotix.Tests
         public static void Candidates(Site site, params string[] names)
         {
             var rows = names.Select((name, i) => new { ID = i + 1, Dem = name.Substring(0, name.LastIndexOf(' ')), Ten = name.Substring(name.LastIndexOf(' ') + 1), GhiChu = "" });
-            site.Post("/UngCuViens/Save", ("IDDaiHoi", "1"), ("IDKhuVuc", "1"), ("data", JsonSerializer.Serialize(rows)));
+            site.SubmitTo("/UngCuViens?" + Ids, "/UngCuViens/Save", ("IDDaiHoi", "1"), ("IDKhuVuc", "1"), ("data", JsonSerializer.Serialize(rows)));
         }
 
         public static void Board(Site site)
         {
             var rows = new[] { new { ID = 1, HoTenUyVien = "Trần Văn Hải", ChucVu = "Trưởng ban" }, new { ID = 2, HoTenUyVien = "Lê Thị Mai", ChucVu = "Thư ký" } };
-            site.Post("/UyViens/Save", ("IDDaiHoi", "1"), ("IDKhuVuc", "1"), ("data", JsonSerializer.Serialize(rows)));
+            site.SubmitTo("/UyViens?" + Ids, "/UyViens/Save", ("IDDaiHoi", "1"), ("IDKhuVuc", "1"), ("data", JsonSerializer.Serialize(rows)));
         }
 
         public static Page Ballots(Site site, int copies, params int[] ticked)
         {
             var fields = new[] { ("iddaihoi", "1"), ("idkhuvuc", "1"), ("numberOfCopies", copies.ToString()) }
                 .Concat(ticked.Select(id => ("selectedCandidates", id.ToString()))).ToArray();
-            return site.Post("/PhieuBaus/ThemPhieuBau", fields);
+            return site.SubmitTo("/PhieuBaus/NhapPhieuBau?" + Ids, "/PhieuBaus/ThemPhieuBau", fields);
         }
 
         // Both sets of facts through the combined page.

@@ -36,6 +36,9 @@ namespace brivotix.Tests
 
             Assert.Contains("Đã nhập thành công 2 phiếu bầu mới. Tổng số phiếu hiện tại: 5.", Enter(2).Html);
             Assert.Equal("0", Site.Sql("SELECT COUNT(*) FROM PhieuBau WHERE ID > 3 AND IsCheck;"));
+
+            site.Post("/PhieuBaus/ThemPhieuBau", ("iddaihoi", "1"), ("idkhuvuc", "1"), ("numberOfCopies", "1"));
+            Assert.Equal("5", Site.Sql("SELECT COUNT(DISTINCT ID) FROM PhieuBau;"));
         }
 
         [Fact]

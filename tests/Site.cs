@@ -93,10 +93,16 @@ namespace brivotix.Tests
 
         public Page SubmitTo(string formPage, string action, params (string, string)[] fields)
         {
+            return Post(action, fields.Prepend(("__RequestVerificationToken", Token(formPage))).ToArray());
+        }
+
+        // The anti-forgery token of the form on a page, as the browser sends it back.
+        public string Token(string formPage)
+        {
             var form = Get(formPage);
             var token = Regex.Match(form.Html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"");
             Assert.True(token.Success, "no anti-forgery token on " + formPage);
-            return Post(action, fields.Prepend(("__RequestVerificationToken", token.Groups[1].Value)).ToArray());
+            return token.Groups[1].Value;
         }
 
         static Page Read(HttpResponseMessage response)

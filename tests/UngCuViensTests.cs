@@ -56,11 +56,11 @@ namespace brivotix.Tests
         public void SaveChangesOneRowAndAddsAnother()
         {
             Create(1, "Nguyễn Văn", "An");
-            var reply = site.Post("/UngCuViens/Save", ("IDDaiHoi", "1"), ("IDKhuVuc", "1"),
+            var reply = site.SubmitTo("/UngCuViens?" + Congress, "/UngCuViens/Save", ("IDDaiHoi", "1"), ("IDKhuVuc", "1"),
                 ("data", "[{\"ID\":\"1\",\"Dem\":\"Nguyễn Văn\",\"Ten\":\"Anh\",\"GhiChu\":\"tái cử\"},{\"ID\":\"2\",\"Dem\":\"Võ Thị\",\"Ten\":\"Sáu\",\"GhiChu\":\"\"}]"));
             Assert.Contains("Dữ liệu đã được lưu thành công!", reply.Html);
             Assert.Equal("1|Anh|tái cử|1|1\n2|Sáu||1|1", Site.Sql("SELECT ID, Ten, GhiChu, IDDaiHoi, KhuVuc FROM UngCuVien ORDER BY ID;"));
-            Assert.Contains("Không có dữ liệu để lưu.", site.Post("/UngCuViens/Save", ("IDDaiHoi", "1"), ("IDKhuVuc", "1"), ("data", "")).Html);
+            Assert.Contains("Không có dữ liệu để lưu.", site.SubmitTo("/UngCuViens?" + Congress, "/UngCuViens/Save", ("IDDaiHoi", "1"), ("IDKhuVuc", "1"), ("data", "")).Html);
         }
 
         [Fact]
@@ -68,9 +68,21 @@ namespace brivotix.Tests
         {
             Create(1, "Nguyễn Văn", "An");
             Create(2, "Võ Thị", "Sáu");
-            Assert.Contains("Xóa thành công!", site.Post("/UngCuViens/Delete", ("ID", "1"), ("IDDaiHoi", "1"), ("IDKhuVuc", "1")).Html);
+            Assert.Contains("Xóa thành công!", site.SubmitTo("/UngCuViens?" + Congress, "/UngCuViens/Delete", ("ID", "1"), ("IDDaiHoi", "1"), ("IDKhuVuc", "1")).Html);
             Assert.Equal("2", Site.Sql("SELECT ID FROM UngCuVien;"));
-            Assert.Contains("Không tìm thấy bản ghi để xóa.", site.Post("/UngCuViens/Delete", ("ID", "1"), ("IDDaiHoi", "1"), ("IDKhuVuc", "1")).Html);
+            Assert.Contains("Không tìm thấy bản ghi để xóa.", site.SubmitTo("/UngCuViens?" + Congress, "/UngCuViens/Delete", ("ID", "1"), ("IDDaiHoi", "1"), ("IDKhuVuc", "1")).Html);
+        }
+
+        [Fact]
+        public void ChangesWithoutTheFormsTokenAreRefused()
+        {
+            Create(1, "Nguyễn Văn", "An");
+            site.Post("/UngCuViens/Save", ("IDDaiHoi", "1"), ("IDKhuVuc", "1"), ("data", "[{\"ID\":\"2\",\"Dem\":\"Võ Thị\",\"Ten\":\"Sáu\"}]"));
+            site.Post("/UngCuViens/Delete", ("ID", "1"), ("IDDaiHoi", "1"), ("IDKhuVuc", "1"));
+            var sample = site.Get("/UngCuViens/DownloadSample?" + Congress).Bytes;
+            site.Post("/UngCuViens/Import", new MultipartFormDataContent { { new ByteArrayContent(Workbook.Fill(sample, new[] { "3", "Đỗ Thị", "Năm" })), "file", "ungcuvien.xlsx" },
+                { new StringContent("1"), "iddaihoi" }, { new StringContent("1"), "idkhuvuc" } });
+            Assert.Equal("1", Site.Sql("SELECT group_concat(ID) FROM UngCuVien;"));
         }
 
         [Fact]
@@ -86,11 +98,13 @@ namespace brivotix.Tests
         {
             Create(1, "Nguyễn Văn", "An");
             var sample = site.Get("/UngCuViens/DownloadSample?" + Congress).Bytes;
-            var file = new ByteArrayContent(Workbook.Fill(sample, new[] { "1", "Hoàng Văn", "Tư" }, new[] { "7", "Đỗ Thị", "Năm" }));
-            var form = new MultipartFormDataContent { { file, "file", "ungcuvien.xlsx" }, { new StringContent("1"), "iddaihoi" }, { new StringContent("1"), "idkhuvuc" } };
+            var file = new ByteArrayContent(Workbook.Fill(sample, new[] { "1", "Hoàng Văn", "Tư" }, new[] { "7", "Đỗ Thị", "Năm" }, new[] { "x", "Lê Văn", "Sai" }));
+            var form = new MultipartFormDataContent { { file, "file", "ungcuvien.xlsx" }, { new StringContent("1"), "iddaihoi" }, { new StringContent("1"), "idkhuvuc" },
+                { new StringContent(site.Token("/UngCuViens?" + Congress)), "__RequestVerificationToken" } };
             var list = site.Post("/UngCuViens/Import", form);
             Assert.Equal(HttpStatusCode.OK, list.Status);
             Assert.Contains("value=\"Hoàng Văn\"", list.Html);
+            Assert.Contains("ID không hợp lệ tại dòng 4.", list.Html);
             Assert.Equal("1|An\n2|Tư\n7|Năm", Site.Sql("SELECT ID, Ten FROM UngCuVien ORDER BY ID;"));
         }
     }

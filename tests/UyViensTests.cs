@@ -22,7 +22,7 @@ namespace brivotix.Tests
 
         Page Save(string data)
         {
-            return site.Post("/UyViens/Save", ("IDDaiHoi", "1"), ("IDKhuVuc", "1"), ("data", data));
+            return site.SubmitTo("/UyViens?" + Congress, "/UyViens/Save", ("IDDaiHoi", "1"), ("IDKhuVuc", "1"), ("data", data));
         }
 
         [Fact]
@@ -65,7 +65,10 @@ namespace brivotix.Tests
         {
             Create(1, "Trần Văn Hải", "Trưởng ban");
             Create(2, "Lê Thị Mai", "Thư ký");
-            Assert.Contains("Xóa thành công!", site.Post("/UyViens/Delete", ("ID", "2"), ("IDDaiHoi", "1"), ("IDKhuVuc", "1")).Html);
+            site.Post("/UyViens/Delete", ("ID", "2"), ("IDDaiHoi", "1"), ("IDKhuVuc", "1"));
+            site.Post("/UyViens/Save", ("IDDaiHoi", "1"), ("IDKhuVuc", "1"), ("data", "[{\"ID\":\"3\",\"HoTenUyVien\":\"C\"}]"));
+            Assert.Equal("1,2", Site.Sql("SELECT group_concat(ID) FROM UyVien;"));
+            Assert.Contains("Xóa thành công!", site.SubmitTo("/UyViens?" + Congress, "/UyViens/Delete", ("ID", "2"), ("IDDaiHoi", "1"), ("IDKhuVuc", "1")).Html);
             Assert.Equal("1", Site.Sql("SELECT ID FROM UyVien;"));
         }
 
@@ -81,11 +84,17 @@ namespace brivotix.Tests
         {
             Create(1, "Trần Văn Hải", "Trưởng ban");
             var sample = site.Get("/UyViens/DownloadSample?" + Congress).Bytes;
-            var file = new ByteArrayContent(Workbook.Fill(sample, new[] { "1", "Ngô Văn Tám" }, new[] { "5", "Bùi Thị Chín" }));
-            var form = new MultipartFormDataContent { { file, "file", "uyvien.xlsx" }, { new StringContent("1"), "iddaihoi" }, { new StringContent("1"), "idkhuvuc" } };
+            var workbook = Workbook.Fill(sample, new[] { "1", "Ngô Văn Tám" }, new[] { "5", "Bùi Thị Chín" }, new[] { "3", "Đinh Văn Mười" },
+                new[] { "1", "Phan Thị Một" }, new[] { "x", "Lý Văn Sai" });
+            MultipartFormDataContent Form() => new MultipartFormDataContent { { new ByteArrayContent(workbook), "file", "uyvien.xlsx" },
+                { new StringContent("1"), "iddaihoi" }, { new StringContent("1"), "idkhuvuc" } };
+            site.Post("/UyViens/Import", Form());
+            var form = Form();
+            form.Add(new StringContent(site.Token("/UyViens?" + Congress)), "__RequestVerificationToken");
             var list = site.Post("/UyViens/Import", form);
             Assert.Contains("value=\"Bùi Thị Chín\"", list.Html);
-            Assert.Equal("1|Trần Văn Hải\n2|Ngô Văn Tám\n5|Bùi Thị Chín", Site.Sql("SELECT ID, HoTenUyVien FROM UyVien ORDER BY ID;"));
+            Assert.Contains("ID không hợp lệ tại dòng 6.", list.Html);
+            Assert.Equal("1|Trần Văn Hải\n2|Ngô Văn Tám\n3|Đinh Văn Mười\n5|Bùi Thị Chín\n6|Phan Thị Một", Site.Sql("SELECT ID, HoTenUyVien FROM UyVien ORDER BY ID;"));
         }
     }
 }
