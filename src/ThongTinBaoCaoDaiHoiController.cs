@@ -91,6 +91,10 @@ namespace brivotix.Controllers
                 ViewBag.giaTri1 = record.CongressType == "Đại hội đại biểu" ? (int?)giaTri1 : null;
                 ViewBag.giaTri2 = record.CongressType != "Đại hội đại biểu" ? (int?)giaTri2 : null;
             }
+            if (daiHoi == null || khuVuc == null)
+            {
+                return HttpNotFound("Không tìm thấy đại hội hoặc khu vực.");
+            }
             ViewBag.IdDaiHoi = iddaihoi;
             ViewBag.IdKhuVuc = idkhuvuc;
             ViewBag.TenDaiHoi = daiHoi.TenDaiHoi;
@@ -109,6 +113,10 @@ namespace brivotix.Controllers
             // Lấy thông tin từ cơ sở dữ liệu
             var daiHoi = db.DaiHois.FirstOrDefault(d => d.ID == iddaihoi && d.IDKhuVuc == idkhuvuc);
             var khuVuc = db.KhuVucs.FirstOrDefault(k => k.ID == idkhuvuc);
+            if (daiHoi == null || khuVuc == null)
+            {
+                return HttpNotFound("Không tìm thấy đại hội hoặc khu vực.");
+            }
 
             ViewBag.IdDaiHoi = iddaihoi;
             ViewBag.IdKhuVuc = idkhuvuc;
@@ -164,6 +172,9 @@ namespace brivotix.Controllers
                         ViewBag.RecordExists = true;
                         return View(thongTinBaoCaoDaiHoi);
                     }
+                    // Chỉ có một trong hai bản ghi: thêm bản ghi còn thiếu rồi ghi giá trị vào cả hai
+                    recordExists = recordExists ?? db.ThongTinBaoCaos.Add(new brivotix.Models.ThongTinBaoCao());
+                    thongTinDaiHoiRecordExists = thongTinDaiHoiRecordExists ?? db.ThongTinDaiHois.Add(new brivotix.Models.ThongTinDaiHoi());
 
                     db.Entry(recordExists).CurrentValues.SetValues(new brivotix.Models.ThongTinBaoCao
                     {
@@ -193,6 +204,10 @@ namespace brivotix.Controllers
                         OfficialDelegatesAbsent = thongTinBaoCaoDaiHoi.OfficialDelegatesAbsent,
                         DelegatesPresentDuringVoting = thongTinBaoCaoDaiHoi.DelegatesPresentDuringVoting,
                         OfficialDelegatesPresentDuringVoting = thongTinBaoCaoDaiHoi.OfficialDelegatesPresentDuringVoting,
+                        SoPhieuPhatRa = thongTinBaoCaoDaiHoi.SoPhieuPhatRa,
+                        SoPhieuThuVao = thongTinBaoCaoDaiHoi.SoPhieuThuVao,
+                        SoPhieuHopLe = thongTinBaoCaoDaiHoi.SoPhieuHopLe,
+                        SoPhieuKhongHopLe = thongTinBaoCaoDaiHoi.SoPhieuKhongHopLe,
                         KhuVuc = idkhuvuc ?? 0
                     });
                 }
@@ -385,5 +400,13 @@ namespace brivotix.Controllers
             return View(thongTinBaoCaoDaiHoi);
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                db.Dispose();
+            }
+            base.Dispose(disposing);
+        }
     }
 }

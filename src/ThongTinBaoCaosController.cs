@@ -32,6 +32,10 @@ namespace brivotix.Controllers
         {
             DaiHoi dh = db.DaiHois.FirstOrDefault(d => d.ID == iddaihoi && d.IDKhuVuc == idkhuvuc);
             KhuVuc kv = db.KhuVucs.FirstOrDefault(k => k.ID == idkhuvuc);
+            if (dh == null || kv == null)
+            {
+                return HttpNotFound();
+            }
             ViewBag.IdDaiHoi = iddaihoi;
 
             ViewBag.IdKhuVuc = idkhuvuc;

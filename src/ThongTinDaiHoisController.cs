@@ -25,6 +25,10 @@ namespace brivotix.Controllers
         {
             var dh = db.DaiHois.FirstOrDefault(d => d.ID == iddaihoi && d.IDKhuVuc == idkhuvuc);
             var kv = db.KhuVucs.FirstOrDefault(k => k.ID == idkhuvuc);
+            if (dh == null || kv == null)
+            {
+                return HttpNotFound();
+            }
             ViewBag.IdDaiHoi = iddaihoi;
             ViewBag.IdKhuVuc = idkhuvuc;
             ViewBag.TenDaiHoi = dh.TenDaiHoi;

@@ -87,6 +87,7 @@ namespace brivotix.Tests
             site.SubmitTo("/ThongTinBaoCaoDaiHoi/Create?" + Congress.Ids, "/ThongTinBaoCaoDaiHoi/Create", fields);
             Assert.Equal("1|Đại hội đảng viên", Site.Sql("SELECT NumberOfVoters || '|' || CongressType FROM ThongTinDaiHoi;"));
             Assert.Equal("1", Site.Sql("SELECT COUNT(*) FROM ThongTinBaoCao;"));
+            Assert.Equal("90|90|89|1", Site.Sql("SELECT SoPhieuPhatRa || '|' || SoPhieuThuVao || '|' || SoPhieuHopLe || '|' || SoPhieuKhongHopLe FROM ThongTinDaiHoi;"));
         }
 
         [Fact]
