@@ -18,6 +18,13 @@ namespace brivotix.Tests
                 ("PassWord", "mk" + id), ("Email", userId + "@example.com"), ("Role", "User"), ("KhuVuc", khuVuc.ToString()));
         }
 
+        // Edits account 2 (nguyenvana, area 1) as its edit form does.
+        static Page EditAccount(Site site, string role, int khuVuc)
+        {
+            return site.SubmitTo("/Accounts/Edit?id=2&idkhuvuc=1", "/Accounts/Edit", ("ID", "2"), ("UserID", "nguyenvana"),
+                ("UserName", "Nguyễn Văn Á"), ("PassWord", "moi"), ("Email", "a@example.com"), ("Role", role), ("KhuVuc", khuVuc.ToString()));
+        }
+
         [Fact]
         public void AdministratorLogsInAndSeesTheSeededCongresses()
         {
@@ -95,13 +102,11 @@ namespace brivotix.Tests
         {
             var site = Site.LoggedIn();
             CreateAccount(site, 2, "nguyenvana", 1);
-            var list = site.SubmitTo("/Accounts/Edit?id=2&idkhuvuc=1", "/Accounts/Edit", ("ID", "2"), ("UserID", "nguyenvana"),
-                ("UserName", "Nguyễn Văn Á"), ("PassWord", "moi"), ("Email", "a@example.com"), ("Role", "Admin"), ("KhuVuc", "1"));
+            var list = EditAccount(site, "Admin", 1);
             Assert.Contains("Nguyễn Văn Á", list.Html);
             Assert.Equal("Nguyễn Văn Á|moi|Admin", Site.Sql("SELECT UserName || '|' || PassWord || '|' || Role FROM Account WHERE ID = 2;"));
 
-            var moved = site.SubmitTo("/Accounts/Edit?id=2&idkhuvuc=1", "/Accounts/Edit", ("ID", "2"), ("UserID", "nguyenvana"),
-                ("UserName", "Nguyễn Văn Á"), ("PassWord", "moi"), ("Email", "a@example.com"), ("Role", "Admin"), ("KhuVuc", "2"));
+            var moved = EditAccount(site, "Admin", 2);
             Assert.Equal("/Accounts", moved.Url);
             Assert.Equal("2", Site.Sql("SELECT KhuVuc FROM Account WHERE ID = 2;"));
         }
@@ -112,8 +117,7 @@ namespace brivotix.Tests
             var site = Site.LoggedIn();
             CreateAccount(site, 2, "nguyenvana", 1);
             Site.Sql("CREATE TRIGGER khoa BEFORE UPDATE ON Account BEGIN SELECT RAISE(ABORT, 'khoa'); END;");
-            var page = site.SubmitTo("/Accounts/Edit?id=2&idkhuvuc=1", "/Accounts/Edit", ("ID", "2"), ("UserID", "nguyenvana"),
-                ("UserName", "Nguyễn Văn Á"), ("PassWord", "moi"), ("Email", "a@example.com"), ("Role", "User"), ("KhuVuc", "1"));
+            var page = EditAccount(site, "User", 1);
             Assert.Contains("Đã có lỗi xảy ra", page.Html);
             Assert.Contains("name=\"UserName\"", page.Html);
         }
