@@ -8,13 +8,6 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using brivotix.Models;
-using Mb = DocumentFormat.OpenXml.Wordprocessing.Body;
-using Mcell = DocumentFormat.OpenXml.Wordprocessing.TableCell;
-using Mp = DocumentFormat.OpenXml.Wordprocessing.Paragraph;
-using Mr = DocumentFormat.OpenXml.Wordprocessing.Run;
-using Mrow = DocumentFormat.OpenXml.Wordprocessing.TableRow;
-using Mtable = DocumentFormat.OpenXml.Wordprocessing.Table;
-using Mtx = DocumentFormat.OpenXml.Wordprocessing.Text;
 namespace brivotix.Controllers
 {
     public partial class ThongTinBaoCaosController : Controller
@@ -41,7 +34,7 @@ namespace brivotix.Controllers
 
             using (WordprocessingDocument doc = WordprocessingDocument.Open(tempFilePath, true))
             {
-                Mb body = doc.MainDocumentPart.Document.Body;
+                Body body = doc.MainDocumentPart.Document.Body;
 
                 // Tìm và thay thế placeholder bằng dữ liệu thực tế
                 ReplaceText(body, "$HuyenUy", thongTinBaoCao.TenToChucDang ?? "");
@@ -50,12 +43,12 @@ namespace brivotix.Controllers
                 ReplaceText(body, "$thuky", thongTinBaoCao.ThuKy ?? "");
                 ReplaceText(body, "$day", thongTinBaoCao.ThoiGian ?? "");
                 // Tìm kiếm ký tự $table trong Body.Other
-                Mtx tableMarker = body.Descendants<Mtx>().FirstOrDefault(t => t.Text.Contains("$table"));
+                Text tableMarker = body.Descendants<Text>().FirstOrDefault(t => t.Text.Contains("$table"));
 
                 if (tableMarker != null)
                 {
                     // Tạo bảng mới
-                    Mtable table = Chitiet(iddaihoi, idkhuvuc);
+                    Table table = Chitiet(iddaihoi, idkhuvuc);
 
                     // Thay thế ký tự $table bằng bảng mới
                     var parent = tableMarker.Parent;
@@ -83,13 +76,13 @@ namespace brivotix.Controllers
                 wordDocument.SaveAs2(pdfFilePath, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatPDF);
 
                 // Đóng tệp Word
-                ((Microsoft.Office.Interop.Word._Document)wordDocument).Close();
+                wordDocument.Close();
                 return RedirectToAction("ViewCTPB", new { filePath = pdfFilePath });
             }
             finally
             {
                 // Đóng ứng dụng Word, cả khi mở hoặc lưu bị lỗi, và xóa bản sao Word tạm thời
-                ((Microsoft.Office.Interop.Word._Application)wordApp).Quit();
+                wordApp.Quit();
                 System.IO.File.Delete(tempFilePath);
             }
         }
@@ -133,7 +126,7 @@ namespace brivotix.Controllers
 
             using (WordprocessingDocument doc = WordprocessingDocument.Open(tempFilePath, true))
             {
-                Mb body = doc.MainDocumentPart.Document.Body;
+                Body body = doc.MainDocumentPart.Document.Body;
 
                 // Tìm và thay thế placeholder bằng dữ liệu thực tế
                 ReplaceText(body, "$HuyenUy", thongTinBaoCao.TenToChucDang ?? "");
@@ -141,11 +134,11 @@ namespace brivotix.Controllers
                 ReplaceText(body, "$thuky", thongTinBaoCao.ThuKy ?? "");
                 ReplaceText(body, "$day", thongTinBaoCao.ThoiGian ?? "");
                 ReplaceText(body, "$truongbankiemphieu", thongTinBaoCao.TruongBanKiemPhieu ?? "");
-                Mtx tableMarker = body.Descendants<Mtx>().FirstOrDefault(t => t.Text.Contains("$table"));
+                Text tableMarker = body.Descendants<Text>().FirstOrDefault(t => t.Text.Contains("$table"));
 
                 if (tableMarker != null)
                 {
-                    Mtable table = PhanLoai(iddaihoi, idkhuvuc);
+                    Table table = PhanLoai(iddaihoi, idkhuvuc);
 
                     // Thay thế ký tự $table bằng bảng mới
                     var parent = tableMarker.Parent;
@@ -175,7 +168,7 @@ namespace brivotix.Controllers
 
             return File(fileBytes, "application/vnd.openxmlformats-officedocument.wordprocessingml.document", fileName);
         }
-        private Mtable PhanLoai(int? iddaihoi, int? idkhuvuc)
+        private Table PhanLoai(int? iddaihoi, int? idkhuvuc)
         {
             int numberOfVoters = 0;
 
@@ -185,7 +178,7 @@ namespace brivotix.Controllers
                 numberOfVoters = thongtindaihoi.NumberOfVoters.GetValueOrDefault();
             }
             // Tạo bảng mới trong Word
-            Mtable table = new Mtable();
+            Table table = new Table();
             TableProperties tableProperties = new TableProperties(
                 new TableWidth() { Width = "5000", Type = TableWidthUnitValues.Pct },
                 new TableBorders(
@@ -198,14 +191,14 @@ namespace brivotix.Controllers
                 ));
 
             table.AppendChild(tableProperties);
-            TableRow header = new Mrow();
+            TableRow header = new TableRow();
             header.Append(
-                new Mcell(
-                new Mp(new Mr(new Mtx("Loại phiếu thiếu")))
+                new TableCell(
+                new Paragraph(new Run(new Text("Loại phiếu thiếu")))
             ));
             header.Append(
-                new Mcell(
-                    new Mp(new Mr(new Mtx("Số lượng phiếu"))))
+                new TableCell(
+                    new Paragraph(new Run(new Text("Số lượng phiếu"))))
             );
             table.Append(header);
             // Thêm dữ liệu vào bảng
@@ -218,26 +211,26 @@ namespace brivotix.Controllers
 
                 if (count > 0 || i == numberOfVoters)
                 {
-                    TableRow row = new Mrow();
+                    TableRow row = new TableRow();
                     if (i == numberOfVoters)
                     {
                         row.Append(
-                        new Mcell(
-                        new Mp(new Mr(new Mtx($"Phiếu đủ"))
+                        new TableCell(
+                        new Paragraph(new Run(new Text($"Phiếu đủ"))
                     )));
                         row.Append(
-                        new Mcell(
-                        new Mp(new Mr(new Mtx($"{count}"))
+                        new TableCell(
+                        new Paragraph(new Run(new Text($"{count}"))
                     )));
                     }
                     else
                     {
                         row.Append(
-                        new Mcell(
-                        new Mp(new Mr(new Mtx($"Phiếu thiếu {(numberOfVoters - i)}")))));
+                        new TableCell(
+                        new Paragraph(new Run(new Text($"Phiếu thiếu {(numberOfVoters - i)}")))));
                         row.Append(
-                        new Mcell(
-                        new Mp(new Mr(new Mtx($"{count}"))))
+                        new TableCell(
+                        new Paragraph(new Run(new Text($"{count}"))))
                         );
                     }
                     table.Append(row);

@@ -12,17 +12,7 @@ namespace Microsoft.Office.Interop.Word
         wdFormatPDF = 17
     }
 
-    public interface _Application
-    {
-        void Quit(object SaveChanges = null);
-    }
-
-    public interface _Document
-    {
-        void Close(object SaveChanges = null);
-    }
-
-    public class Application : _Application
+    public class Application
     {
         public Application()
         {
@@ -53,7 +43,7 @@ namespace Microsoft.Office.Interop.Word
         }
     }
 
-    public class Document : _Document
+    public class Document
     {
         private readonly string path;
 
