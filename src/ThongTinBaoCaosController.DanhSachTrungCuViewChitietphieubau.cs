@@ -89,8 +89,7 @@ namespace brivotix.Controllers
             try
             {
                 Microsoft.Office.Interop.Word.Documents documents = wordApp.Documents;
-                object fileName = tempFilePath;
-                Microsoft.Office.Interop.Word.Document doc1 = documents.Open(ref fileName);
+                Microsoft.Office.Interop.Word.Document doc1 = documents.Open(tempFilePath);
                 // A fresh Guid name gives each request its own PDF and is the shape ViewDSTC requires
                 // before it will serve the file.
                 string pdfFilePath = Path.Combine(Path.GetTempPath(), string.Format("{0}.pdf", Guid.NewGuid()));

@@ -36,11 +36,6 @@ namespace Microsoft.Office.Interop.Word
             }
             return new Document(FileName);
         }
-
-        public Document Open(ref object FileName)
-        {
-            return Open((string)FileName);
-        }
     }
 
     public class Document
