@@ -141,10 +141,10 @@ namespace brivotix.Controllers
 
             if (ModelState.IsValid)
             {
-                var recordExists = db.ThongTinBaoCaos
+                var thongTinBaoCao = db.ThongTinBaoCaos
                                       .FirstOrDefault(x => x.IDDaiHoi == (iddaihoi ?? 0) && x.KhuVuc == (idkhuvuc ?? 0));
 
-                var thongTinDaiHoiRecordExists = db.ThongTinDaiHois
+                var thongTinDaiHoi = db.ThongTinDaiHois
                                                     .FirstOrDefault(x => x.IdDaiHoi == (iddaihoi ?? 0) && x.KhuVuc == (idkhuvuc ?? 0));
 
                 var ungCuViens = db.UngCuViens.Where(ucv => ucv.IDDaiHoi == iddaihoi && ucv.KhuVuc == idkhuvuc).Count();
@@ -165,7 +165,7 @@ namespace brivotix.Controllers
                     return View(thongTinBaoCaoDaiHoi);
                 }
 
-                if (recordExists != null || thongTinDaiHoiRecordExists != null)
+                if (thongTinBaoCao != null || thongTinDaiHoi != null)
                 {
                     if (!confirmOverwrite)
                     {
@@ -173,10 +173,10 @@ namespace brivotix.Controllers
                         return View(thongTinBaoCaoDaiHoi);
                     }
                     // Chỉ có một trong hai bản ghi: thêm bản ghi còn thiếu rồi ghi giá trị vào cả hai
-                    recordExists = recordExists ?? db.ThongTinBaoCaos.Add(new brivotix.Models.ThongTinBaoCao());
-                    thongTinDaiHoiRecordExists = thongTinDaiHoiRecordExists ?? db.ThongTinDaiHois.Add(new brivotix.Models.ThongTinDaiHoi());
+                    thongTinBaoCao = thongTinBaoCao ?? db.ThongTinBaoCaos.Add(new brivotix.Models.ThongTinBaoCao());
+                    thongTinDaiHoi = thongTinDaiHoi ?? db.ThongTinDaiHois.Add(new brivotix.Models.ThongTinDaiHoi());
 
-                    db.Entry(recordExists).CurrentValues.SetValues(new brivotix.Models.ThongTinBaoCao
+                    db.Entry(thongTinBaoCao).CurrentValues.SetValues(new brivotix.Models.ThongTinBaoCao
                     {
                         TenToChucDang = thongTinBaoCaoDaiHoi.TenToChucDang,
                         DaiHoiLanThu = thongTinBaoCaoDaiHoi.DaiHoiLanThu,
@@ -189,7 +189,7 @@ namespace brivotix.Controllers
                         ThoiGianGhiBienBan = thongTinBaoCaoDaiHoi.ThoiGianGhiBienBan,
                     });
 
-                    db.Entry(thongTinDaiHoiRecordExists).CurrentValues.SetValues(new brivotix.Models.ThongTinDaiHoi
+                    db.Entry(thongTinDaiHoi).CurrentValues.SetValues(new brivotix.Models.ThongTinDaiHoi
                     {
                         IdDaiHoi = iddaihoi ?? 0,
                         CongressType = thongTinBaoCaoDaiHoi.CongressType,

@@ -34,13 +34,13 @@ namespace brivotix.Controllers
 
             int SoLuongUyVien = db.UyViens.Where(dh => dh.IDDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value).Count();
             int SoLuongUngCu = db.UngCuViens.Where(dh => dh.IDDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value).Count();
-            string gitfile = Server.MapPath("~/Content/bbtdv.docx");
+            string templatePath = Server.MapPath("~/Content/bbtdv.docx");
             // GetTempFileName creates an empty file; the template is copied over it, and that
             // path is deleted afterwards.
             string filepath = Path.GetTempFileName();
             // The template is copied and only the copy is opened for editing, so the template
             // under Content stays unchanged.
-            System.IO.File.Copy(gitfile, filepath, true);
+            System.IO.File.Copy(templatePath, filepath, true);
             using (WordprocessingDocument doc = WordprocessingDocument.Open(filepath, true))
             {
                 Body body = doc.MainDocumentPart.Document.Body;
@@ -124,14 +124,14 @@ namespace brivotix.Controllers
                 ReplaceText(body, "$SoPhieuBauDuSoLuong", soPhieuDu.ToString());
                 // This counts distinct ballots from the ballot rows and is separate from the
                 // SoPhieuPhatRa value printed earlier.
-                int soPhieuPhatRa = db.PhieuBaus
+                int tongSoPhieuBau = db.PhieuBaus
                     .Where(pb => pb.IDDaiHoi == iddaihoi && pb.KhuVuc == idkhuvuc)
                     .GroupBy(pb => pb.ID)
                     .Count();
 
                 // Example: 120 ballots with 95 full gives 25 short; the result can never be
                 // negative, because full ballots are a subset of all ballots.
-                int soPhieuThieu = soPhieuPhatRa - soPhieuDu;
+                int soPhieuThieu = tongSoPhieuBau - soPhieuDu;
 
                 ReplaceText(body, "$SoPhieuBauThieuSoLuong", soPhieuThieu.ToString());
                 Text textpb = body.Descendants<Text>().FirstOrDefault(t => t.Text.Contains("$PhieuBauThieu"));

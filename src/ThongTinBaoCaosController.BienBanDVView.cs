@@ -33,7 +33,7 @@ namespace brivotix.Controllers
                 return HttpNotFound();
             }
             var soluongUyVien = db.UyViens.Where(dh => dh.IDDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value).Count();
-            var sluongUYciên = db.UngCuViens.Where(dh => dh.IDDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value).Count();
+            var soLuongUngCuVien = db.UngCuViens.Where(dh => dh.IDDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value).Count();
             string templatePath = Server.MapPath("~/Content/bbtdv.docx"); // Path to your template file
             string tempDocx = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".docx");
             System.IO.File.Copy(templatePath, tempDocx, true);
@@ -47,29 +47,29 @@ namespace brivotix.Controllers
                 ReplaceTextInRun(body, "$NhiemKy", thongTinBaoCao.NhiemKy ?? "");
                 ReplaceTextInRun(body, "$NgayBauCu", daiHoi.ThoiGian?.ToString("'ngày 'dd' tháng 'MM' năm 'yyyy") ?? "");
                 ReplaceTextInRun(body, "$thoigianbb", thongTinBaoCao.ThoiGianGhiBienBan ?? "");
-                ReplaceTextInRun(body, "$CanBau", sluongUYciên.ToString());
+                ReplaceTextInRun(body, "$CanBau", soLuongUngCuVien.ToString());
                 ReplaceTextInRun(body, "$SLUY", soluongUyVien.ToString());
                 ReplaceTextInRun(body, "$truongbankiemphieu", thongTinBaoCao.TruongBanKiemPhieu ?? "");
-                var getTextUngCuVienDongBoSTT = body.Descendants<Text>().FirstOrDefault(t => t.Text.Contains("$UngCuVien"));
-                if (getTextUngCuVienDongBoSTT != null)
+                var ungCuVienText = body.Descendants<Text>().FirstOrDefault(t => t.Text.Contains("$UngCuVien"));
+                if (ungCuVienText != null)
                 {
                     Table newTable = UngCuVien(iddaihoi, idkhuvuc);
-                    var parent = getTextUngCuVienDongBoSTT.Parent;
+                    var parent = ungCuVienText.Parent;
                     if (parent != null)
                     {
                         parent.Parent.InsertBeforeSelf(newTable);
-                        getTextUngCuVienDongBoSTT.Remove();
+                        ungCuVienText.Remove();
                     }
                 }
-                var getTextUyVienDongBoSTT = body.Descendants<Text>().FirstOrDefault(t => t.Text.Contains("$uyvien"));
-                if (getTextUyVienDongBoSTT != null)
+                var uyVienText = body.Descendants<Text>().FirstOrDefault(t => t.Text.Contains("$uyvien"));
+                if (uyVienText != null)
                 {
                     Table newTable = UyVien(iddaihoi, idkhuvuc);
-                    var parent = getTextUyVienDongBoSTT.Parent;
+                    var parent = uyVienText.Parent;
                     if (parent != null)
                     {
                         parent.Parent.InsertBeforeSelf(newTable);
-                        getTextUyVienDongBoSTT.Remove();
+                        uyVienText.Remove();
                     }
                 }
                 ReplaceTextInRun(body, "$DaiBieuDuocTrieuTap", thongTinDaiHoi.TotalDelegates?.ToString() ?? "0");

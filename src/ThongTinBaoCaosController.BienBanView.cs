@@ -34,9 +34,9 @@ namespace brivotix.Controllers
             {
                 return HttpNotFound();
             }
-            var sodaibieu = db.UyViens.Where(dh => dh.IDDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value)
+            var soLuongUyVien = db.UyViens.Where(dh => dh.IDDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value)
                 .Count();
-            var socanbau = db.UngCuViens.Where(dh => dh.IDDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value)
+            var soLuongUngCuVien = db.UngCuViens.Where(dh => dh.IDDaiHoi == iddaihoi.Value && dh.KhuVuc == idkhuvuc.Value)
                 .Count();
 
 
@@ -57,44 +57,44 @@ namespace brivotix.Controllers
                 ReplaceTextInRun(body1, "$NhiemKy", thongTinBaoCao.NhiemKy ?? "");
                 ReplaceTextInRun(body1, "$NgayBauCu", daiHoi.ThoiGian?.ToString("'ngày 'dd' tháng 'MM' năm 'yyyy") ?? "");
                 ReplaceTextInRun(body1, "$thoigianbb", thongTinBaoCao.ThoiGianGhiBienBan ?? "");
-                ReplaceTextInRun(body1, "$CanBau", socanbau.ToString());
-                ReplaceTextInRun(body1, "$SLUY", sodaibieu.ToString());
+                ReplaceTextInRun(body1, "$CanBau", soLuongUngCuVien.ToString());
+                ReplaceTextInRun(body1, "$SLUY", soLuongUyVien.ToString());
 
                 ReplaceTextInRun(body1, "$truongbankiemphieu", thongTinBaoCao.TruongBanKiemPhieu ?? "");
 
-                var textElementBoSungThamVan = body1.Descendants<Text>()
+                var ungCuVienText = body1.Descendants<Text>()
                     .FirstOrDefault(t => t.Text.Contains("$UngCuVien"));
-                if (textElementBoSungThamVan != null)
+                if (ungCuVienText != null)
                 {
                     var tableChoThamVan = UngCuVien(iddaihoi, idkhuvuc);
 
                     // Thêm bảng vào vị trí của thẻ $UngCuVien
 
-                    var parent = textElementBoSungThamVan.Parent;
+                    var parent = ungCuVienText.Parent;
                     if (parent != null)
                     {
                         parent.Parent.InsertBeforeSelf(tableChoThamVan);
                         // Xóa thẻ $UngCuVien sau khi thay thế
-                        textElementBoSungThamVan.Remove();
+                        ungCuVienText.Remove();
                     }
                 }
 
-                var textElementBoSungThamVan1 =
+                var uyVienText =
                     body1.Descendants<Text>().FirstOrDefault(t => t.Text.Contains("$uyvien"));
 
 
-                if (textElementBoSungThamVan1 != null)
+                if (uyVienText != null)
                 {
                     var tableChoThamVan = UyVien(iddaihoi, idkhuvuc);
 
                     // Thêm bảng vào vị trí của thẻ $uyvien
 
-                    var parent = textElementBoSungThamVan1.Parent;
+                    var parent = uyVienText.Parent;
                     if (parent != null)
                     {
                         parent.Parent.InsertBeforeSelf(tableChoThamVan);
                         // Xóa thẻ $uyvien sau khi thay thế
-                        textElementBoSungThamVan1.Remove();
+                        uyVienText.Remove();
                     }
                 }
 
@@ -160,19 +160,19 @@ namespace brivotix.Controllers
                 }
 
                 // Tìm vị trí của thẻ $danhsachtrungcu
-                var danhsachucvtrungCUPhieuBauThieu =
+                var danhSachTrungCuText =
                     body1.Descendants<Text>().FirstOrDefault(t => t.Text.Contains("$danhsachtrungcu"));
-                if (danhsachucvtrungCUPhieuBauThieu != null)
+                if (danhSachTrungCuText != null)
                 {
-                    var tablePhieuBauThieuTrungCu = DanhSachUCVTrungCu(iddaihoi, idkhuvuc);
+                    var danhSachTrungCuTable = DanhSachUCVTrungCu(iddaihoi, idkhuvuc);
 
                     // Thêm bảng vào vị trí của thẻ $danhsachtrungcu
-                    var parent = danhsachucvtrungCUPhieuBauThieu.Parent;
+                    var parent = danhSachTrungCuText.Parent;
                     if (parent != null)
                     {
-                        parent.Parent.InsertBeforeSelf(tablePhieuBauThieuTrungCu);
+                        parent.Parent.InsertBeforeSelf(danhSachTrungCuTable);
                         // Xóa thẻ $danhsachtrungcu sau khi thay thế
-                        danhsachucvtrungCUPhieuBauThieu.Remove();
+                        danhSachTrungCuText.Remove();
                     }
                 }
 

@@ -132,14 +132,14 @@ namespace brivotix.Controllers
 
                 // This counts distinct ballot IDs for the meeting, which is the total ballots
                 // cast.
-                int SoPhieuBauThieuSoLuong = db.PhieuBaus
+                int tongSoPhieuBau = db.PhieuBaus
                                                .Where(pb => pb.IDDaiHoi == iddaihoi && pb.KhuVuc == idkhuvuc)
                                                .GroupBy(pb => pb.ID)
                                                .Count();
                 // Every ballot that is not full, including one with too many checks, is reported
                 // as short. For example, 40 ballots with 33 full gives 7.
-                int soPhieuBauThieuActual = SoPhieuBauThieuSoLuong - soPhieuBauDu;
-                ReplaceText(body, "$SoPhieuBauThieuSoLuong", soPhieuBauThieuActual.ToString());
+                int soPhieuBauThieuSoLuong = tongSoPhieuBau - soPhieuBauDu;
+                ReplaceText(body, "$tongSoPhieuBau", soPhieuBauThieuSoLuong.ToString());
 
                 // Thay thế placeholder $PhieuBauThieu
                 var phieuBauThieuPlaceholder = body.Descendants<Text>()

@@ -44,17 +44,17 @@ namespace brivotix.Controllers
                 ReplaceText(body, "$SoLuongUyVien", soLuongUyVien.ToString());
 
                 ReplaceTextInRun(body, "$truongbankiemphieu", thongTinBaoCao.TruongBanKiemPhieu ?? "");
-                var bienThe = body.Descendants<Text>().FirstOrDefault(t => t.Text.Contains("$uyvien"));
-                if (bienThe != null)
+                var uyvienElement = body.Descendants<Text>().FirstOrDefault(t => t.Text.Contains("$uyvien"));
+                if (uyvienElement != null)
                 {
-                    var soLanXungPhong = UyVien(iddaihoi, idkhuvuc);
-                    var parentText = bienThe.Parent;
+                    var table = UyVien(iddaihoi, idkhuvuc);
+                    var parentText = uyvienElement.Parent;
                     if (parentText != null)
                     {
                         // Thay thế text bằng bảng
-                        parentText.Parent.InsertBeforeSelf(soLanXungPhong);
+                        parentText.Parent.InsertBeforeSelf(table);
 
-                        bienThe.Remove();
+                        uyvienElement.Remove();
                     }
                 }
 
@@ -68,11 +68,11 @@ namespace brivotix.Controllers
                 ReplaceText(body, "$SoPhieuHopLe", thongTinDaiHoi.SoPhieuHopLe?.ToString() ?? "");
                 ReplaceText(body, "$SoPhieuKhongHopLe", thongTinDaiHoi.SoPhieuKhongHopLe?.ToString() ?? "");
 
-                var congVien = db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi && dh.KhuVuc == idkhuvuc);
+                var thongTinDaiHoiForBau = db.ThongTinDaiHois.FirstOrDefault(dh => dh.IdDaiHoi == iddaihoi && dh.KhuVuc == idkhuvuc);
                 int soLuongCanBau = 0;
-                if (congVien != null)
+                if (thongTinDaiHoiForBau != null)
                 {
-                    soLuongCanBau = congVien.NumberOfVoters ?? 0;
+                    soLuongCanBau = thongTinDaiHoiForBau.NumberOfVoters ?? 0;
                 }
 
                 int soPhieuBauDuSoLuong = 0;
@@ -94,17 +94,17 @@ namespace brivotix.Controllers
                 int soPhieuBauThieuSoLuong = allGroups - soPhieuBauDuSoLuong;
                 ReplaceText(body, "$SoPhieuBauThieuSoLuong", soPhieuBauThieuSoLuong.ToString());
 
-                var bienThe1 = body.Descendants<Text>().FirstOrDefault(t => t.Text.Contains("$PhieuBauThieu"));
-                if (bienThe1 != null)
+                var phieuBauThieuElement = body.Descendants<Text>().FirstOrDefault(t => t.Text.Contains("$PhieuBauThieu"));
+                if (phieuBauThieuElement != null)
                 {
-                    var soLanXungPhong = PhanLoai(iddaihoi, idkhuvuc);
-                    var parentText = bienThe1.Parent;
+                    var table = PhanLoai(iddaihoi, idkhuvuc);
+                    var parentText = phieuBauThieuElement.Parent;
                     if (parentText != null)
                     {
                         // Thay thế text bằng bảng
-                        parentText.Parent.InsertBeforeSelf(soLanXungPhong);
+                        parentText.Parent.InsertBeforeSelf(table);
 
-                        bienThe1.Remove();
+                        phieuBauThieuElement.Remove();
                     }
                 }
 

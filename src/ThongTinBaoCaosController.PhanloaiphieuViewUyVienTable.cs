@@ -118,11 +118,11 @@ namespace brivotix.Controllers
 
             for (int i = 0; i < uyVienlist.Count; i++)
             {
-                var phieubau = uyVienlist[i];
+                var uyVien = uyVienlist[i];
                 DocumentFormat.OpenXml.Wordprocessing.TableRow row = new DocumentFormat.OpenXml.Wordprocessing.TableRow();
                 row.Append(
                     new TableCell(new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new Run(new DocumentFormat.OpenXml.Wordprocessing.Text((i + 1).ToString())))),
-                    new TableCell(new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new Run(new DocumentFormat.OpenXml.Wordprocessing.Text(phieubau.HoTenUyVien))))
+                    new TableCell(new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new Run(new DocumentFormat.OpenXml.Wordprocessing.Text(uyVien.HoTenUyVien))))
                 );
                 table.Append(row);
             }

@@ -43,8 +43,8 @@ namespace brivotix.Controllers
         [ValidateAntiForgeryToken]
         public ActionResult Create([Bind(Include = "IdDaiHoi,CongressType,NumberOfVoters,TotalDelegates,DelegatesPresent,DelegatesPresentOfficial,OfficialDelegatesPresent,DelegatesDisqualified,OfficialDelegatesDisqualified,DelegatesAbsent,OfficialDelegatesAbsent,DelegatesPresentDuringVoting,OfficialDelegatesPresentDuringVoting,SoPhieuPhatRa,SoPhieuThuVao,SoPhieuHopLe,SoPhieuKhongHopLe,KhuVuc")] ThongTinDaiHoi thongTinDaiHoi, int? iddaihoi, int? idkhuvuc)
         {
-            var loaiBaoCao = db.ThongTinBaoCaos.FirstOrDefault(t => t.IDDaiHoi == thongTinDaiHoi.IdDaiHoi && t.KhuVuc == thongTinDaiHoi.KhuVuc);
-            if (loaiBaoCao != null)
+            var thongTinBaoCao = db.ThongTinBaoCaos.FirstOrDefault(t => t.IDDaiHoi == thongTinDaiHoi.IdDaiHoi && t.KhuVuc == thongTinDaiHoi.KhuVuc);
+            if (thongTinBaoCao != null)
             {
                 if (ModelState.IsValid)
                 {
