@@ -22,7 +22,7 @@ namespace brivotix.Controllers
             var accounts = db.Accounts.AsQueryable();
 
             // Lọc tài khoản theo khu vực từ session
-            var khuVucFromSession = Session["KhuVuc"] as int?; // Giả sử bạn lưu khu vực vào Session
+            var khuVucFromSession = Session["KhuVuc"] as int?;
             if (khuVucFromSession != null && khuVucFromSession != 0)
             {
                 accounts = accounts.Where(a => a.KhuVuc == khuVucFromSession);

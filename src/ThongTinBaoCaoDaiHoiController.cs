@@ -148,7 +148,6 @@ namespace brivotix.Controllers
                                                     .FirstOrDefault(x => x.IdDaiHoi == (iddaihoi ?? 0) && x.KhuVuc == (idkhuvuc ?? 0));
 
                 var ungCuViens = db.UngCuViens.Where(ucv => ucv.IDDaiHoi == iddaihoi && ucv.KhuVuc == idkhuvuc).Count();
-                var uyviens = db.UyViens.FirstOrDefault(x => x.IDDaiHoi == (iddaihoi ?? 0) && x.KhuVuc == (idkhuvuc ?? 0));
 
                 if (thongTinBaoCaoDaiHoi.NumberOfVoters > ungCuViens)
                 {
@@ -226,7 +225,6 @@ namespace brivotix.Controllers
         private void AddNewRecords(int? iddaihoi, int? idkhuvuc, brivotix.Models.ThongTinBaoCaoDaiHoi thongTinBaoCaoDaiHoi)
         {
 
-            var ungCuViens = db.UngCuViens.Where(ucv => ucv.IDDaiHoi == iddaihoi && ucv.KhuVuc == idkhuvuc).Count();
             var uyviens = db.UyViens.Where(x => x.IDDaiHoi == (iddaihoi ?? 0) && x.KhuVuc == (idkhuvuc ?? 0)).ToList();
             UyVien truongBanKiemPhieu = uyviens.FirstOrDefault(x => x.ChucVu == "Trưởng ban");
             UyVien thuKy = uyviens.FirstOrDefault(x => x.ChucVu == "Thư ký");

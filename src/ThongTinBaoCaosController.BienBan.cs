@@ -111,8 +111,7 @@ namespace brivotix.Controllers
 
                 // NumberOfVoters is the number of seats to fill; when it is null or zero no ballot
                 // is counted as full, so every ballot falls into the short count below.
-                int soLuongCanBau = 0;
-                 soLuongCanBau = thongTinDaiHoi1?.NumberOfVoters ?? 0;
+                int soLuongCanBau = thongTinDaiHoi1?.NumberOfVoters ?? 0;
 
                 var soLuongPhieuDu =0;
                 if (soLuongCanBau > 0)
@@ -165,7 +164,7 @@ namespace brivotix.Controllers
                     }
                 }
 
-                // The shown code checks kiemphieuText again below rather than parent, so a marker
+                // This checks kiemphieuText again below rather than parent, so a marker
                 // with no parent would not be guarded the way the other tables are.
                 var kiemphieuText = body.Descendants<Text>()
                 .FirstOrDefault(t => t.Text.Contains("$KiemPhieu"));

@@ -39,7 +39,7 @@ namespace brivotix.Controllers
             System.IO.File.Copy(templatePath, tempDocx, true);
             using (WordprocessingDocument currentDoc = WordprocessingDocument.Open(tempDocx, true))
             {
-                // 1. Xử lý phần phần văn bản
+                // Xử lý phần văn bản
                 Body body = currentDoc.MainDocumentPart.Document.Body;
 
                 ReplaceTextInRun(body, "$HuyenUy", thongTinBaoCao.DaiHoiLanThu ?? "");

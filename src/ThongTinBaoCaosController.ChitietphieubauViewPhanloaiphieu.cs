@@ -42,7 +42,7 @@ namespace brivotix.Controllers
                 ReplaceText(body, "$truongbankiemphieu", thongTinBaoCao.TruongBanKiemPhieu ?? "");
                 ReplaceText(body, "$thuky", thongTinBaoCao.ThuKy ?? "");
                 ReplaceText(body, "$day", thongTinBaoCao.ThoiGian ?? "");
-                // Tìm kiếm ký tự $table trong Body.Other
+                // Tìm kiếm ký tự $table trong Body
                 Text tableMarker = body.Descendants<Text>().FirstOrDefault(t => t.Text.Contains("$table"));
 
                 if (tableMarker != null)

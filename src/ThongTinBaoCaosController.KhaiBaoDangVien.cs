@@ -125,13 +125,11 @@ namespace brivotix.Controllers
                     // A ballot is all PhieuBau rows sharing one ID. It counts as full only when
                     // exactly soLuongCanBau of its rows are checked, so 5 seats with 4 or 6 ticks
                     // are both counted as short.
-                    var groups = db.PhieuBaus
+                    soLuongPhieuBauDuSoLuong = db.PhieuBaus
                         .Where(pb => pb.IDDaiHoi == iddaihoi && pb.KhuVuc == idkhuvuc)
                         .GroupBy(pb => pb.ID)
                         .Where(g => g.Count(p => p.IsCheck) == soLuongCanBau) // Chỉ lấy nhóm có số lượng phiếu bầu bằng số lượng cần bầu
                         .Count();
-
-                    soLuongPhieuBauDuSoLuong = groups;
                 }
 
                 // Thay thế số lượng phiếu bầu đủ trong tài liệu

@@ -51,7 +51,7 @@ namespace brivotix.Controllers
             {
                 Body body = document.MainDocumentPart.Document.Body;
 
-                // Thực hiện thay thế các placeholder như cũ dùng OpenXML ========== //
+                // Thực hiện thay thế các placeholder dùng OpenXML
                 ReplaceTextInRun(body, "$HuyenUy", thongTinBaoCao.DaiHoiLanThu ?? "");
                 ReplaceTextInRun(body, "$DaiHoi", thongTinBaoCao.TenToChucDang ?? "");
                 ReplaceText(body, "$NhiemKy", thongTinBaoCao.NhiemKy ?? "");
@@ -59,8 +59,8 @@ namespace brivotix.Controllers
                 // blank.
                 ReplaceText(body, "$NgayBauCu", daiHoi.ThoiGian?.ToString("dd/MM/yyyy") ?? "");
                 ReplaceText(body, "$ThoiGianGhiBienBan", thongTinBaoCao.ThoiGianGhiBienBan ?? "");
-                // Delegate counts fall back to "0" when unset, while the ballot counts from line
-                // 86 fall back to an empty string.
+                // Delegate counts fall back to "0" when unset, while the ballot counts further
+                // down fall back to an empty string.
                 ReplaceText(body, "$SoLuongCanBau", thongTinDaiHoi.NumberOfVoters?.ToString() ?? "0");
                 ReplaceText(body, "$SoLuongUyVien", SoLuongUyVien.ToString());
                 ReplaceTextInRun(body, "$truongbankiemphieu", thongTinBaoCao.TruongBanKiemPhieu ?? "");

@@ -13,7 +13,6 @@ namespace brivotix.Controllers
     {
         private Table KiemPhieuBauCu(int? iddaihoi, int? idkhuvuc)
         {
-            int Songuoi = 0;
             int soluongdaibieu = 0;
             int dalomat = 0;
             int vangloai = 0;
@@ -27,7 +26,6 @@ namespace brivotix.Controllers
 
             if (datahop != null)
             {
-                Songuoi = datahop.NumberOfVoters ?? 0;
                 soluongdaibieu = datahop.TotalDelegates ?? 0;
                 dalomat = datahop.DelegatesPresent ?? 0;
                 vangloai = datahop.DelegatesDisqualified ?? 0;
