@@ -139,7 +139,7 @@ namespace brivotix.Controllers
                 // Every ballot that is not full, including one with too many checks, is reported
                 // as short. For example, 40 ballots with 33 full gives 7.
                 int soPhieuBauThieuSoLuong = tongSoPhieuBau - soPhieuBauDu;
-                ReplaceText(body, "$tongSoPhieuBau", soPhieuBauThieuSoLuong.ToString());
+                ReplaceText(body, "$SoPhieuBauThieuSoLuong", soPhieuBauThieuSoLuong.ToString());
 
                 // Thay thế placeholder $PhieuBauThieu
                 var phieuBauThieuPlaceholder = body.Descendants<Text>()

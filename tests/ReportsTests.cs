@@ -208,6 +208,7 @@ namespace brivotix.Tests
             Assert.Contains("Tổng số đảng viên dự đại hội: 95, trong đó đảng viên chính thức: 88", text);
             Assert.Equal(new[] { Board, Kinds }, tables);
             var pdf = Pdf("KhaiBaoDangVienView");
+            Assert.DoesNotContain("$", pdf);
             Assert.Contains("ĐẠI HỘI ĐẢNG VIÊN", pdf);
             Assert.Contains("Trần Văn Hải", pdf);
         }
